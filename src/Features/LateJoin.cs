@@ -100,7 +100,7 @@ namespace SimpleLobby.Features
 
         // Pushes the joinable state to Steam when it changed, or always when forced.
         // With no lobby left and the window open, a new one is opened instead.
-        internal static void Refresh(bool force = false)
+        internal static void Refresh(bool force = false, bool announce = true)
         {
             try
             {
@@ -130,9 +130,9 @@ namespace SimpleLobby.Features
                 _lastPushed = open;
                 gnm.SetLobbyJoinable(open);
                 Plugin.Logger.LogInfo("[LateJoin] Steam lobby " + (open ? "OPEN (in orbit)" : "closed") + ".");
-                // Forced pushes stay silent in chat; only a real closed-to-open change announces
-                // itself.
-                if (open && !force)
+                // Forced pushes stay silent in chat, and so do callers that ask for no notice; only a
+                // real closed-to-open change announces itself.
+                if (open && !force && announce)
                 {
                     ChatUtil.Send("Lobby open: friends can join while we're in orbit.");
                 }

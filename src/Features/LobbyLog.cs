@@ -230,7 +230,7 @@ namespace SimpleLobby.Features
 
         // ---------------------------------------------------------------- Event points (called from patches)
 
-        internal static void Guard(string tier, string rpc, string why, ulong sender, PlayerControllerB p)
+        internal static void Guard(string tier, string rpc, string why, ulong sender, PlayerControllerB p = null)
         {
             // Counters are updated before Write, so blocks are counted even when the log line
             // itself is throttled.

@@ -73,9 +73,9 @@ namespace SimpleLobby.Features
         }
 
         /// <summary>
-        /// Returns at most one entry per SteamID, the newest matching visit, as (id, name, time).
+        /// Returns at most one entry per SteamID, the newest matching visit, as (SteamId, Name, LastSeen).
         /// </summary>
-        internal static List<(ulong id, string name, string when)> FindByName(string query)
+        internal static List<(ulong SteamId, string Name, string LastSeen)> FindByName(string query)
         {
             var results = new List<(ulong, string, string)>();
             try
@@ -113,9 +113,9 @@ namespace SimpleLobby.Features
         /// Up to count distinct players, newest visit first; count of 0 or less still returns one
         /// entry because the limit is checked after adding.
         /// </summary>
-        internal static List<(ulong id, string name, string when)> Recent(int count, HashSet<ulong> exclude)
+        internal static List<(ulong SteamId, string Name, string LastSeen)> Recent(int count, HashSet<ulong> exclude)
         {
-            var results = new List<(ulong id, string name, string when)>();
+            var results = new List<(ulong SteamId, string Name, string LastSeen)>();
             try
             {
                 if (!File.Exists(LogPath)) return results;
