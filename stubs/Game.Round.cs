@@ -272,6 +272,7 @@ public class PlayerListSlot
     public ulong playerSteamId;
     public string username = "";
     public GameObject slotContainer = new GameObject("PlayerListSlot");
+    public PlayerListSlot() => slotContainer.SetActive(false);
 }
 
 public class QuickMenuManager : MonoBehaviour

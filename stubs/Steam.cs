@@ -37,7 +37,7 @@ namespace Steamworks
     public static class SteamFriends
     {
         /// <summary>Each Steam user's persona name, as Steam would tell it.</summary>
-        public static readonly Dictionary<ulong, string> Names = new Dictionary<ulong, string>();
+        public static readonly Dictionary<ulong, string> Names = new Dictionary<ulong, string> { [SteamClient.SteamId] = "Host" };
         public static string NameOf(ulong id) => Names.TryGetValue(id, out string n) ? n : "Player #" + id % 1000;
     }
 
