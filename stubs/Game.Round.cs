@@ -550,6 +550,8 @@ public class StartOfRound : NetworkBehaviour
     public int randomMapSeed = 1;
     public int collidersAndRoomMaskAndDefault = 2305;
     private void Awake() => Instance = this;
+    private void Start() { }
+    private void OnDestroy() { }
 
     /// <summary>The ship scene of a hosted game, with the host in slot 0.</summary>
     internal static void BuildShip()

@@ -32,13 +32,14 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToList()) Destroy(child.gameObject);
-                foreach (Component c in go.components.ToList()) c.destroyed = true;
+                foreach (Component c in go.components.ToList()) { (c as MonoBehaviour)?.Call("OnDestroy"); c.destroyed = true; }
                 go.destroyed = true;
                 go.transform.SetParent(null);
                 GameObject.live.Remove(go);
             }
             else if (o is Component c)
             {
+                (c as MonoBehaviour)?.Call("OnDestroy");
                 c.destroyed = true;
                 c.gameObject.components.Remove(c);
             }
@@ -182,18 +183,18 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        private static readonly Dictionary<Type, MethodInfo> _awake = new Dictionary<Type, MethodInfo>();
-        private static readonly Dictionary<Type, MethodInfo> _update = new Dictionary<Type, MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> _messages = new Dictionary<(Type, string), MethodInfo>();
+        internal bool started;
 
-        private static MethodInfo Find(Dictionary<Type, MethodInfo> cache, Type t, string name)
+        // Unity's messages (Awake, Start, Update, OnDestroy): called when the behaviour has one.
+        internal void Call(string message)
         {
-            if (!cache.TryGetValue(t, out MethodInfo m))
-                cache[t] = m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            return m;
+            if (!_messages.TryGetValue((GetType(), message), out MethodInfo m))
+                _messages[(GetType(), message)] = m = GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            m?.Invoke(this, null);
         }
 
-        internal void Awake_() => Find(_awake, GetType(), "Awake")?.Invoke(this, null);
-        internal void Update_() => Find(_update, GetType(), "Update")?.Invoke(this, null);
+        internal void Awake_() => Call("Awake");
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -308,8 +309,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The host's side of the engine: the clock, the frame loop (Update on every live behaviour,
-    /// then the coroutines that are due), and a clean slate between runs.
+    /// The host's side of the engine: the clock, the frame loop (Start once and Update on every live
+    /// behaviour, then the coroutines that are due), and a clean slate between runs.
     /// </summary>
     public static class Engine
     {
@@ -322,7 +323,11 @@ namespace UnityEngine
             Time.realtimeSinceStartupAsDouble += dt;
             foreach (MonoBehaviour b in GameObject.live.ToList().Where(g => g.activeInHierarchy && !g.destroyed)
                          .SelectMany(g => g.components.ToList()).OfType<MonoBehaviour>())
-                if (b.enabled && !b.destroyed) b.Update_();
+                if (b.enabled && !b.destroyed)
+                {
+                    if (!b.started) { b.started = true; b.Call("Start"); }
+                    b.Call("Update");
+                }
             foreach (Coroutine c in coroutines.ToList())
                 if (!c.done && (c.wait == null || c.wait())) Step(c);
         }

@@ -10,6 +10,8 @@ namespace SimpleLobby.Features
 
         internal static int Install(Harmony h) => 0;
 
+        internal static void Reset() => _refused.Clear();
+
         // Whether the join guard refused that client.
         internal static bool WasRefused(ulong clientId) => _refused.Contains(clientId);
     }
