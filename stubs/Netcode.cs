@@ -433,7 +433,12 @@ namespace Unity.Netcode
                 if (kv.Value.Approved)
                 {
                     ConnectedClients[kv.Key] = new NetworkClient { ClientId = kv.Key };
-                    OnClientConnectedCallback?.Invoke(kv.Key);
+                    // The joiner is sent the world; an object linked to a parent that no longer
+                    // exists makes that fail, and the joiner never gets its player.
+                    if (SpawnManager.SpawnedObjects.Values.Any(o => o.m_LatestParent is ulong p && !SpawnManager.SpawnedObjects.ContainsKey(p)))
+                        Console.WriteLine($"[Netcode] failed to synchronize the scene for client {kv.Key}: an object's parent no longer exists.");
+                    else
+                        OnClientConnectedCallback?.Invoke(kv.Key);
                 }
                 else
                 {
@@ -448,8 +453,8 @@ namespace Unity.Netcode
             DisconnectReasons[clientId] = reason;
             if (_pending.Remove(clientId)) { Forget(clientId); return; }
             if (!ConnectedClients.Remove(clientId)) return;
-            Forget(clientId);
             OnClientDisconnectCallback?.Invoke(clientId);
+            Forget(clientId);
         }
 
         private void Forget(ulong clientId)

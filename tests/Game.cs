@@ -32,7 +32,7 @@ namespace SimpleLobby.Tests
             File.WriteAllText(Path.Combine(ConfigDir, "local.simplesell.cfg"),
                 "[Lobby]\nBannedPlayers = 76561190000000666|Mallory\nGuardMode = Kick\n[General]\nCommandPrefix = /\nSellKey = 9\n");
             File.WriteAllText(Path.Combine(ConfigDir, "SimpleSell.playerlog.txt"), "2026-12-01 20:00|76561190000000777|Oldtimer\r\n");
-            ManualLogSource.Print = false;
+            ManualLogSource.Print = System.Environment.GetEnvironmentVariable("SIMPLELOBBY_LOG") == "1";
             Chainloader.AddPlugin(LethalConfigCompat.Guid, "LethalConfig", "1.4.6");
             Plugin = Chainloader.Load<Plugin>();
             AwakeConfig = File.ReadAllText(Path.Combine(ConfigDir, "local.simplelobby.cfg"));
