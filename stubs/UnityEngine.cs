@@ -357,11 +357,14 @@ namespace UnityEngine
             coroutines.Remove(c);
         }
 
-        /// <summary>Destroys every object and coroutine, for a fresh start.</summary>
+        /// <summary>Objects that outlive a fresh start, as BepInEx's manager object outlives every scene.</summary>
+        internal static readonly List<GameObject> kept = new List<GameObject>();
+
+        /// <summary>Destroys every object (but the kept ones) and coroutine, for a fresh start.</summary>
         public static void Clear()
         {
-            foreach (GameObject g in GameObject.live.ToList()) Object.Destroy(g);
-            GameObject.live.Clear();
+            foreach (GameObject g in GameObject.live.Except(kept).ToList()) Object.Destroy(g);
+            GameObject.live.RemoveAll(g => !kept.Contains(g));
             coroutines.Clear();
         }
     }
