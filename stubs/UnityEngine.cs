@@ -45,7 +45,8 @@ namespace UnityEngine
             }
         }
 
-        public static void DontDestroyOnLoad(Object o) { }
+        // Kept when the scene changes (Engine.Clear).
+        public static void DontDestroyOnLoad(Object o) => Engine.kept.Add(o as GameObject ?? ((Component)o).gameObject);
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
@@ -357,7 +358,7 @@ namespace UnityEngine
             coroutines.Remove(c);
         }
 
-        /// <summary>Objects that outlive a fresh start, as BepInEx's manager object outlives every scene.</summary>
+        /// <summary>Objects marked DontDestroyOnLoad: they outlive a fresh start, as they outlive a scene.</summary>
         internal static readonly List<GameObject> kept = new List<GameObject>();
 
         /// <summary>Destroys every object (but the kept ones) and coroutine, for a fresh start.</summary>

@@ -54,7 +54,13 @@ namespace SimpleLobby.Tests
         internal static StartOfRound Round => StartOfRound.Instance;
         internal static List<string> Chat => HUDManager.Instance.ChatLines;
 
-        internal static ulong Join(string name, ulong steamId) => RemoteClient.Join(name, steamId);
+        /// <summary>A player joins and reports in; a frame passes, so the join queue moves on.</summary>
+        internal static ulong Join(string name, ulong steamId)
+        {
+            ulong id = RemoteClient.Join(name, steamId);
+            Engine.Frame();
+            return id;
+        }
 
         internal static bool Logged(string text) => ManualLogSource.Lines.Any(l => l.Contains(text));
         internal static bool Said(string text) => Chat.Any(l => l.Contains(text));

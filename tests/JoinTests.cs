@@ -85,10 +85,9 @@ namespace SimpleLobby.Tests
             Engine.Frame();
             ModConfig.OneJoinAtATime.Value = false;
             ulong dave = Join("Dave", 76561190000000104);
-            Engine.Frame();
-            Assert.True(In(dave));
-            Assert.False(In(carol));
-            Assert.Equal("Lobby is full!", Refusal(carol));
+            Assert.True(In(carol));
+            Assert.False(In(dave));
+            Assert.Equal("Lobby is full!", Refusal(dave));
             Assert.True(Net.IsListening);
         }
 
