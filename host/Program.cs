@@ -1,6 +1,7 @@
 // The example host: loads SimpleLobby as BepInEx would, hosts a game on the stand-ins, then reads
 // lines from standard input. A line is chat typed by the host, except
-//   join <name> <steamid>   a remote client connects and reports in
+//   join <name> <steamid> [claimed id]
+//                           a remote client connects and reports in (claiming another id: forged)
 //   say <name> <text>       that player's chat reaches the host
 //   leave <name>            that player leaves
 // The clock advances between lines; chat, log lines and what goes to remote clients are printed.
@@ -45,8 +46,10 @@ while ((line = Console.ReadLine()) != null)
 {
     string[] w = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
     Console.WriteLine("> " + line);
-    if (w.Length == 3 && w[0] == "join" && ulong.TryParse(w[2], out ulong steam))
-        players[w[1]] = RemoteClient.Join(w[1], steam);
+    if (w.Length == 0) { Tick(1f); continue; }
+    string[] ids = w.Length == 3 ? w[2].Split(' ') : new string[0];
+    if (w[0] == "join" && ulong.TryParse(ids.FirstOrDefault(), out ulong steam))
+        players[w[1]] = RemoteClient.Join(w[1], steam, ids.Length > 1 && ulong.TryParse(ids[1], out ulong claimed) ? claimed : (ulong?)null);
     else if (w.Length == 3 && w[0] == "say" && players.TryGetValue(w[1], out ulong speaker))
         RemoteClient.Say(speaker, w[2]);
     else if (w.Length == 2 && w[0] == "leave" && players.TryGetValue(w[1], out ulong leaver))
