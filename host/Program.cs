@@ -58,3 +58,5 @@ while ((line = Console.ReadLine()) != null)
         HUDManager.Instance.Type(line);
     Tick(1f);
 }
+// Standard input ended: the host leaves the lobby, which ends the session (and its log).
+GameNetworkManager.Instance.Disconnect();

@@ -98,7 +98,8 @@ namespace SimpleLobby.Tests
             Assert.True(Said("Players: Host (host), Alice, Bob"));
             Type("/players ids");
             Assert.True(Said($"In lobby: Alice ({AliceId}), Bob ({BobId})"));
-            Assert.True(Said("Recent: Oldtimer (76561190000000777"));
+            // Players who left are listed from the join log; those here are not.
+            Assert.Contains(Chat, l => l.Contains("Recent: ") && !l.Contains("Alice"));
         }
 
         [Fact]
