@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using Steamworks.Data;
 using UnityEngine;
 using SimpleLobby.Core;
@@ -208,6 +210,33 @@ namespace SimpleLobby.Tests
             Engine.Run(3f);
             Assert.Equal(0, PersistedIdList.Bans.Count);
             Assert.True(Here(_alice) && Here(_bob) && Here(carol));
+        }
+
+        [Fact]
+        public void B_SimpleHQs_tournament_refuses_every_command_but_help()
+        {
+            // SimpleHQ, with its tournament on: an assembly of that name with TournamentInfo.Active.
+            var asm = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("SimpleHQ"), AssemblyBuilderAccess.Run);
+            var type = asm.DefineDynamicModule("SimpleHQ").DefineType("SimpleHQ.TournamentInfo", TypeAttributes.Public);
+            var get = type.DefineMethod("get_Active", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.SpecialName, typeof(bool), null);
+            var il = get.GetILGenerator();
+            il.Emit(OpCodes.Ldc_I4_1);
+            il.Emit(OpCodes.Ret);
+            type.DefineProperty("Active", PropertyAttributes.None, typeof(bool), null).SetGetMethod(get);
+            type.CreateType();
+            typeof(TournamentGate).GetField("_looked", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            try
+            {
+                Type("/kick Bob");
+                Assert.True(Said(TournamentGate.Refusal));
+                Assert.True(Here(_bob));
+                Type("/help");
+                Assert.True(Said("SimpleLobby — /help lobby"));
+            }
+            finally
+            {
+                typeof(TournamentGate).GetField("_hostActive", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
         }
     }
 }
