@@ -38,7 +38,7 @@ namespace SimpleLobby
             Harmony.PatchAll(typeof(Plugin).Assembly);
             int patched = Harmony.GetPatchedMethods().Count();
             int guards = Gaps012.Install(Harmony) + ShipGuards.Install(Harmony) + ItemFirewall.Install(Harmony)
-                + NetGuard.Install(Harmony) + JoinGuard.Install(Harmony);
+                + NetGuard.Install(Harmony) + JoinGuard.Install(Harmony) + ChatGuard.Install(Harmony);
 
             if (Chainloader.PluginInfos.ContainsKey(LethalConfigCompat.Guid)) LethalConfigCompat.Register();
             Logger.LogInfo($"{PluginInfo.Name} {PluginInfo.Version} loaded: {patched} patched method(s), {guards} guard(s) installed.");
