@@ -342,8 +342,6 @@ public class HUDManager : NetworkBehaviour
     public void AddTextMessageServerRpc(string chatMessage)
     {
         if (ToServer(nameof(AddTextMessageServerRpc), chatMessage)) return;
-        // As the game's compiled body does: past the execute check the stage is Send again, so the relay goes out.
-        __rpc_exec_stage = __RpcExecStage.Send;
         AddTextMessageClientRpc(chatMessage);
     }
 
@@ -356,7 +354,6 @@ public class HUDManager : NetworkBehaviour
     public void AddPlayerChatMessageServerRpc(string chatMessage, int playerId)
     {
         if (ToServer(nameof(AddPlayerChatMessageServerRpc), chatMessage, playerId)) return;
-        __rpc_exec_stage = __RpcExecStage.Send;
         AddPlayerChatMessageClientRpc(chatMessage, playerId);
     }
 

@@ -250,11 +250,15 @@ namespace Unity.Netcode
             return true;
         }
 
-        /// <summary>A server RPC called on a pure client goes onto the wire to the host; true when it did.</summary>
+        /// <summary>
+        /// A server RPC called on a pure client goes onto the wire to the host; true when it did. On
+        /// the host the body runs, at the Send stage again (as compiled RPC bodies do), so the client
+        /// RPCs it calls go out.
+        /// </summary>
         protected bool ToServer(string rpc, params object[] args)
         {
             NetworkManager nm = NetworkManager;
-            if (nm == null || nm.IsServer) return false;
+            if (nm == null || nm.IsServer) { __rpc_exec_stage = __RpcExecStage.Send; return false; }
             nm.Wire.Add(new WireMessage { To = NetworkManager.ServerClientId, Kind = "rpc", Name = rpc, Args = args });
             return true;
         }
