@@ -68,6 +68,7 @@ namespace BepInEx.Bootstrap
         public static T Load<T>() where T : BaseUnityPlugin
         {
             var go = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(go);
             var plugin = go.AddComponent<T>();
             PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
             return plugin;

@@ -45,7 +45,12 @@ namespace UnityEngine
             }
         }
 
-        public static void DontDestroyOnLoad(Object o) { }
+        // Kept when the scene goes (Engine.Clear), as Unity keeps it across scene loads.
+        public static void DontDestroyOnLoad(Object o)
+        {
+            GameObject g = o as GameObject ?? (o as Component)?.gameObject;
+            if (g != null) g.dontDestroyOnLoad = true;
+        }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
@@ -58,6 +63,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> live = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
+        internal bool dontDestroyOnLoad;
         public readonly Transform transform;
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -357,11 +363,11 @@ namespace UnityEngine
             coroutines.Remove(c);
         }
 
-        /// <summary>Destroys every object and coroutine, for a fresh start.</summary>
+        /// <summary>Destroys every object (but those kept by DontDestroyOnLoad) and coroutine, for a fresh start.</summary>
         public static void Clear()
         {
-            foreach (GameObject g in GameObject.live.ToList()) Object.Destroy(g);
-            GameObject.live.Clear();
+            foreach (GameObject g in GameObject.live.ToList()) if (!g.dontDestroyOnLoad) Object.Destroy(g);
+            GameObject.live.RemoveAll(g => !g.dontDestroyOnLoad);
             coroutines.Clear();
         }
     }
