@@ -75,12 +75,15 @@ namespace SimpleLobby.Features
             catch (Exception e) { Plugin.Logger.LogError($"[WhitelistPerks.Register] {e}"); }
         }
 
+        // Only on a client: the word of a lobby left earlier counts for nothing in one we host.
+        private static bool Trusted => _trusted && NetworkManager.Singleton != null && !NetworkManager.Singleton.IsHost;
+
         private static bool TrustedBeforeStart =>
-            _trusted && GameNetworkManager.Instance != null && !GameNetworkManager.Instance.gameHasStarted;
+            Trusted && GameNetworkManager.Instance != null && !GameNetworkManager.Instance.gameHasStarted;
 
         // Stands in for every read of Item.canBeGrabbedBeforeGameStart in the grab and its tooltip.
         internal static bool CanGrabBeforeStart(Item item) =>
-            item != null && (item.canBeGrabbedBeforeGameStart || (_trusted && IsEarlyEquipment(item)));
+            item != null && (item.canBeGrabbedBeforeGameStart || (Trusted && IsEarlyEquipment(item)));
 
         // Every lever update on a trusted client, before the start: the lever is usable.
         internal static void LeverUpdate(StartMatchLever lever)
