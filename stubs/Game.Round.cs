@@ -520,7 +520,11 @@ public class GameNetworkManager : MonoBehaviour
 
     public void SetCurrentLobbyNull() => currentLobby = null;
 
-    public void InviteFriendsUI() => inviteOverlaysOpened++;
+    public void InviteFriendsUI()
+    {
+        inviteOverlaysOpened++;
+        Console.WriteLine("[Steam] the friends invite overlay opens.");
+    }
 }
 
 public class StartOfRound : NetworkBehaviour

@@ -111,6 +111,18 @@ namespace SimpleLobby.Tests
         }
 
         [Fact]
+        public void E1_a_joiner_outside_the_late_join_window_is_told_why()
+        {
+            ModConfig.AllowLateJoin.Value = true;
+            Object.FindObjectOfType<StartMatchLever>().StartGame();
+            ulong bob = Join("Bob", BobId);
+            Assert.StartsWith("The ship isn't in orbit right now.", Refusal(bob));
+
+            ModConfig.AllowLateJoin.Value = false;
+            Assert.Equal("Game has already started!", Refusal(Join("Carol", CarolId)));
+        }
+
+        [Fact]
         public void C6_stale_parent_links_are_cleared_before_a_player_is_let_in()
         {
             var parent = new GameObject("Shelf");
