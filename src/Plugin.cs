@@ -14,18 +14,17 @@ namespace SimpleLobby
     public class Plugin : BaseUnityPlugin
     {
         internal static new ManualLogSource Logger { get; private set; }
-        internal static Harmony Harmony { get; private set; }
 
         private void Awake()
         {
             Logger = base.Logger;
-            Harmony = new Harmony(PluginInfo.Guid);
+            var harmony = new Harmony(PluginInfo.Guid);
 
             // A SimpleSell older than 0.1.40 still runs its own lobby features: only the notice goes in.
             if (Chainloader.PluginInfos.TryGetValue("local.simplesell", out BepInEx.PluginInfo sell)
                 && sell.Metadata.Version < new Version(0, 1, 40))
             {
-                Harmony.Patch(AccessTools.Method(typeof(GameNetworkManager), nameof(GameNetworkManager.StartHost)),
+                harmony.Patch(AccessTools.Method(typeof(GameNetworkManager), nameof(GameNetworkManager.StartHost)),
                     postfix: new HarmonyMethod(typeof(StandDownNotice), nameof(StandDownNotice.Postfix)));
                 Logger.LogWarning($"SimpleSell {sell.Metadata.Version} is older than 0.1.40 and runs its own lobby features: SimpleLobby stands down.");
                 return;
@@ -35,10 +34,10 @@ namespace SimpleLobby
             // Off every time the game starts; /lobby late on turns it on until the game quits.
             ModConfig.AllowLateJoin.Value = false;
 
-            Harmony.PatchAll(typeof(Plugin).Assembly);
-            int patched = Harmony.GetPatchedMethods().Count();
-            int guards = Gaps012.Install(Harmony) + ShipGuards.Install(Harmony) + ItemFirewall.Install(Harmony)
-                + NetGuard.Install(Harmony) + JoinGuard.Install(Harmony) + ChatGuard.Install(Harmony);
+            harmony.PatchAll(typeof(Plugin).Assembly);
+            int patched = harmony.GetPatchedMethods().Count();
+            int guards = Gaps012.Install(harmony) + ShipGuards.Install(harmony) + ItemFirewall.Install(harmony)
+                + NetGuard.Install(harmony) + JoinGuard.Install(harmony) + ChatGuard.Install(harmony);
 
             if (Chainloader.PluginInfos.ContainsKey(LethalConfigCompat.Guid)) LethalConfigCompat.Register();
             Logger.LogInfo($"{PluginInfo.Name} {PluginInfo.Version} loaded: {patched} patched method(s), {guards} guard(s) installed.");

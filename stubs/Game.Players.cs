@@ -115,7 +115,8 @@ namespace GameNetcodeStuff
             o.transform.localPosition = placePositionOffset;
         }
 
-        private void Release(GrabbableObject o)
+        // The item leaves its holder's hands and slots.
+        internal void Release(GrabbableObject o)
         {
             PlayerControllerB holder = o.playerHeldBy != null ? o.playerHeldBy : this;
             for (int i = 0; i < holder.ItemSlots.Length; i++) if (holder.ItemSlots[i] == o) holder.ItemSlots[i] = null;
@@ -331,14 +332,7 @@ public class DepositItemsDesk : NetworkBehaviour
         if (ToServer(nameof(AddObjectToDeskServerRpc), grabbableObjectNetObject)) return;
         if (!grabbableObjectNetObject.TryGet(out NetworkObject no)) return;
         GrabbableObject o = no.GetComponentInChildren<GrabbableObject>();
-        if (o.playerHeldBy != null)
-        {
-            GameNetcodeStuff.PlayerControllerB holder = o.playerHeldBy;
-            for (int i = 0; i < holder.ItemSlots.Length; i++) if (holder.ItemSlots[i] == o) holder.ItemSlots[i] = null;
-            if (holder.currentlyHeldObjectServer == o) holder.currentlyHeldObjectServer = null;
-        }
-        o.isHeld = o.heldByPlayerOnServer = false;
-        o.playerHeldBy = null;
+        GameNetworkManager.Instance.localPlayerController.Release(o);
         itemsOnCounter.Add(o);
         o.transform.SetParent(deskObjectsContainer.transform, false);
         o.transform.localPosition = Vector3.zero;

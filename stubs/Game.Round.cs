@@ -45,7 +45,7 @@ namespace DunGen.Graph
 public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
 
 public class EnemyType { public string enemyName; public bool isOutsideEnemy; }
-public class SpawnableEnemyWithRarity { public EnemyType enemyType; public int rarity; }
+public class SpawnableEnemyWithRarity { public EnemyType enemyType; }
 public class EnemyAI : NetworkBehaviour { public EnemyType enemyType; public bool isEnemyDead; }
 public class IndoorMapType { public DunGen.Graph.DungeonFlow dungeonFlow; }
 
@@ -62,8 +62,8 @@ public class SelectableLevel
 public class UnlockableItem { public string unlockableName; public bool canBeStored = true; }
 public class UnlockablesList { public List<UnlockableItem> unlockables = new List<UnlockableItem>(); }
 public class PlaceableShipObject : MonoBehaviour { public int unlockableID; }
-public class HostSettings { public string lobbyName; public bool isLobbyPublic; }
-public class InteractTrigger : MonoBehaviour { public bool interactable = true; public string disabledHoverTip = ""; }
+public class HostSettings { public bool isLobbyPublic; }
+public class InteractTrigger : MonoBehaviour { public bool interactable = true; }
 
 public class TimeOfDay : MonoBehaviour
 {
@@ -96,13 +96,7 @@ public class RoundManager : NetworkBehaviour
 
 public class ShipLights : NetworkBehaviour
 {
-    public bool areLightsOn = true;
-
-    public void SetShipLightsServerRpc(bool setLightsOn)
-    {
-        if (ToServer(nameof(SetShipLightsServerRpc), setLightsOn)) return;
-        areLightsOn = setLightsOn;
-    }
+    public void SetShipLightsServerRpc(bool setLightsOn) => ToServer(nameof(SetShipLightsServerRpc), setLightsOn);
 
     static void __rpc_handler_1625678258(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
     {
@@ -115,13 +109,7 @@ public class ShipLights : NetworkBehaviour
 
 public class ShipTeleporter : NetworkBehaviour
 {
-    public int timesPressed;
-
-    public void PressTeleportButtonServerRpc()
-    {
-        if (ToServer(nameof(PressTeleportButtonServerRpc))) return;
-        timesPressed++;
-    }
+    public void PressTeleportButtonServerRpc() => ToServer(nameof(PressTeleportButtonServerRpc));
 
     static void __rpc_handler_389447712(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
     {
@@ -135,24 +123,12 @@ public class Terminal : NetworkBehaviour
 {
     public AudioClip[] syncedAudios = { new AudioClip(), new AudioClip() };
     public int groupCredits = 60;
-    public bool terminalInUse;
     public List<int> orderedItemsFromTerminal = new List<int>();
 
-    public void SetTerminalInUseServerRpc(bool inUse)
-    {
-        if (ToServer(nameof(SetTerminalInUseServerRpc), inUse)) return;
-        terminalInUse = inUse;
-    }
+    public void SetTerminalInUseServerRpc(bool inUse) => ToServer(nameof(SetTerminalInUseServerRpc), inUse);
 
-    public void SyncTerminalValuesServerRpc()
-    {
-        ToServer(nameof(SyncTerminalValuesServerRpc));
-    }
-
-    public void PlayTerminalAudioServerRpc(int clipIndex)
-    {
-        ToServer(nameof(PlayTerminalAudioServerRpc), clipIndex);
-    }
+    public void SyncTerminalValuesServerRpc() => ToServer(nameof(SyncTerminalValuesServerRpc));
+    public void PlayTerminalAudioServerRpc(int clipIndex) => ToServer(nameof(PlayTerminalAudioServerRpc), clipIndex);
 
     public void BuyItemsServerRpc(int[] boughtItems, int newGroupCredits, int numItemsInShip)
     {
@@ -240,7 +216,6 @@ public class StartMatchLever : NetworkBehaviour
     {
         if (IsServer || GameNetworkManager.Instance.gameHasStarted) return;
         triggerScript.interactable = false;
-        triggerScript.disabledHoverTip = "[Only the host can start the game]";
     }
 
     public void StartGame()
@@ -278,7 +253,6 @@ public class PlayerListSlot
 public class QuickMenuManager : MonoBehaviour
 {
     public PlayerListSlot[] playerListSlots = Enumerable.Range(0, 4).Select(_ => new PlayerListSlot()).ToArray();
-    public bool inviteButtonEnabled = true;
 
     public void AddUserToPlayerList(ulong steamId, string playerName, int playerObjectId)
     {
@@ -299,7 +273,7 @@ public class QuickMenuManager : MonoBehaviour
         slot.slotContainer.SetActive(false);
     }
 
-    public void DisableInviteFriendsButton() => inviteButtonEnabled = false;
+    public void DisableInviteFriendsButton() { }
 }
 
 public class HUDManager : NetworkBehaviour
@@ -309,7 +283,6 @@ public class HUDManager : NetworkBehaviour
     public readonly List<string> ChatLines = new List<string>();
     public TMPro.TMP_InputField chatTextField;
     public bool typingIndicator;
-    public int alarmsSounded;
     private void Awake() => Instance = this;
 
     public void AddChatMessage(string chatMessage, string nameOfUserWhoTyped = "", int playerWhoSent = -1, bool dontRepeat = false)
@@ -364,11 +337,7 @@ public class HUDManager : NetworkBehaviour
         AddChatMessage(chatMessage, playerId >= 0 && playerId < all.Length ? all[playerId].playerUsername : "", playerId);
     }
 
-    public void AlarmHornServerRpc()
-    {
-        if (ToServer(nameof(AlarmHornServerRpc))) return;
-        alarmsSounded++;
-    }
+    public void AlarmHornServerRpc() => ToServer(nameof(AlarmHornServerRpc));
 
     static void __rpc_handler_1568596901(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
     {
@@ -414,7 +383,7 @@ public class GameNetworkManager : MonoBehaviour
     public bool isHostingGame;
     public Lobby? currentLobby;
     public string steamLobbyName = "Ship";
-    public HostSettings lobbyHostSettings = new HostSettings { lobbyName = "Ship", isLobbyPublic = true };
+    public HostSettings lobbyHostSettings = new HostSettings { isLobbyPublic = true };
     public List<SteamId> steamIdsInLobby = new List<SteamId>();
     public PlayerControllerB localPlayerController;
     /// <summary>How often the host opened Steam's invite overlay.</summary>
@@ -449,13 +418,12 @@ public class GameNetworkManager : MonoBehaviour
         LeaveCurrentSteamLobby();
         NetworkManager.Singleton?.Shutdown();
         isHostingGame = gameHasStarted = false;
-        foreach (GameObject g in new[] { StartOfRound.Instance?.gameObject }.Where(g => g != null)) Destroy(g);
+        if (StartOfRound.Instance != null) Destroy(StartOfRound.Instance.gameObject);
     }
 
     // Vanilla's checks: version, kicked players, full lobby, game already started.
     public void ConnectionApproval(ConnectionApprovalRequest request, ConnectionApprovalResponse response)
     {
-        response.CreatePlayerObject = false;
         response.Approved = true;
         if (request.ClientNetworkId == NetworkManager.Singleton.LocalClientId) return;
         string[] fields = Encoding.ASCII.GetString(request.Payload).Split(',');

@@ -17,10 +17,9 @@ namespace LethalConfig.ConfigItems
     public abstract class BaseConfigItem
     {
         public ConfigEntryBase Entry { get; }
-        public bool RequiresRestart { get; }
         public string Section => Entry.Definition.Section;
         public string Name => Entry.Definition.Key;
-        protected BaseConfigItem(ConfigEntryBase entry, bool requiresRestart) { Entry = entry; RequiresRestart = requiresRestart; }
+        protected BaseConfigItem(ConfigEntryBase entry, bool requiresRestart) { Entry = entry; }
     }
 
     public class BoolCheckBoxConfigItem : BaseConfigItem { public BoolCheckBoxConfigItem(ConfigEntry<bool> e, bool requiresRestart) : base(e, requiresRestart) { } }

@@ -65,10 +65,7 @@ namespace Unity.Netcode
                 case string s: WriteValueSafe(s); break;
                 case bool b: WriteValueSafe(in b); break;
                 case int i: WriteValueSafe(in i); break;
-                case uint u: WriteValueSafe(in u); break;
-                case long l: WriteValueSafe(in l); break;
                 case ulong ul: WriteValueSafe(in ul); break;
-                case float f: WriteValueSafe(in f); break;
                 case Vector3 v: WriteValueSafe(in v); break;
                 case NetworkObjectReference r: WriteValueSafe(in r); break;
                 case NetworkObject o: NetworkObjectReference nr = o; WriteValueSafe(in nr); break;
@@ -119,7 +116,6 @@ namespace Unity.Netcode
         public ulong NetworkObjectId;
         public NetworkObjectReference(NetworkObject o) { NetworkObjectId = o != null ? o.NetworkObjectId : 0; }
         public static implicit operator NetworkObjectReference(NetworkObject o) => new NetworkObjectReference(o);
-        public static implicit operator NetworkObjectReference(GameObject g) => new NetworkObjectReference(g.GetComponent<NetworkObject>());
 
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
@@ -139,9 +135,7 @@ namespace Unity.Netcode
     public struct ServerRpcParams { public ServerRpcReceiveParams Receive; }
     public struct ClientRpcSendParams { public IReadOnlyList<ulong> TargetClientIds; }
     public struct ClientRpcParams { public ClientRpcSendParams Send; }
-    public struct __RpcParams { public ServerRpcParams Server; public ClientRpcParams Client; }
-
-    public delegate void RpcReceiveHandler(NetworkBehaviour behaviour, FastBufferReader reader, __RpcParams rpcParams);
+    public struct __RpcParams { public ServerRpcParams Server; }
 
     /// <summary>A server RPC as it arrives: read off the wire, then handed to the target type's handler.</summary>
     internal class ServerRpcMessage
@@ -186,7 +180,6 @@ namespace Unity.Netcode
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
-        public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
         public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
         /// <summary>The static __rpc_handler_<number> of a type (or its bases) for a hash.</summary>
@@ -323,7 +316,6 @@ namespace Unity.Netcode
     public class ConnectionApprovalResponse
     {
         public bool Approved;
-        public bool CreatePlayerObject;
         public bool Pending;
         public string Reason;
     }
@@ -331,8 +323,6 @@ namespace Unity.Netcode
     public class CustomMessagingManager
     {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
-        public delegate void UnnamedMessageDelegate(ulong clientId, FastBufferReader reader);
-        public event UnnamedMessageDelegate OnUnnamedMessage;
         private readonly Dictionary<ulong, HandleNamedMessageDelegate> _handlers = new Dictionary<ulong, HandleNamedMessageDelegate>();
         private readonly NetworkManager _nm;
         internal CustomMessagingManager(NetworkManager nm) { _nm = nm; }
@@ -350,8 +340,8 @@ namespace Unity.Netcode
             if (_handlers.TryGetValue(hash, out HandleNamedMessageDelegate h)) h(sender, reader);
         }
 
-        public void InvokeUnnamedMessage(ulong clientId, FastBufferReader reader, int serializedHeaderSize = 0) =>
-            OnUnnamedMessage?.Invoke(clientId, reader);
+        // No game code listens for unnamed messages.
+        public void InvokeUnnamedMessage(ulong clientId, FastBufferReader reader, int serializedHeaderSize = 0) { }
     }
 
     public class NetworkManager : MonoBehaviour

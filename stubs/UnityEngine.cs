@@ -303,7 +303,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static float timeScale = 1f;
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble { get; internal set; }
@@ -319,7 +318,6 @@ namespace UnityEngine
 
         public static void Frame(float dt = 0.1f)
         {
-            Time.deltaTime = dt;
             Time.time += dt * Time.timeScale;
             Time.realtimeSinceStartupAsDouble += dt;
             foreach (MonoBehaviour b in GameObject.live.ToList().Where(g => g.activeInHierarchy && !g.destroyed)

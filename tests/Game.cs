@@ -25,7 +25,7 @@ namespace SimpleLobby.Tests
 
         internal static void Load()
         {
-            if (Plugin != null) return;
+            if (Plugin is object) return;
             ConfigDir = Path.Combine(Path.GetTempPath(), "simplelobby-tests-" + Guid.NewGuid().ToString("N"), "config");
             Directory.CreateDirectory(ConfigDir);
             BepInEx.Paths.ConfigPath = ConfigDir;

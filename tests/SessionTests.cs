@@ -35,7 +35,7 @@ namespace SimpleLobby.Tests
         [Fact]
         public void A2_an_old_SimpleSell_makes_SimpleLobby_stand_down_with_a_notice_once_hosting()
         {
-            PropertyInfo[] statics = new[] { "Logger", "Harmony" }
+            PropertyInfo[] statics = new[] { "Logger" }
                 .Select(n => typeof(Plugin).GetProperty(n, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)).ToArray();
             object[] kept = statics.Select(p => p.GetValue(null)).ToArray();
             int before = PatchCount();

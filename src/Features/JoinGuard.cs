@@ -132,7 +132,6 @@ namespace SimpleLobby.Features
             response.Pending = false;
             response.Reason = reason;
             _refused.Add(clientId);
-            _queue.Forget(clientId);
             LobbyLog.JoinRefused(clientId, real, claimed, reason);
             Plugin.Logger.LogInfo($"[JoinGuard] refused client {clientId} (steam {real}, claims {claimed}): {reason}");
         }
