@@ -11,6 +11,8 @@ using SimpleLobby.Patches;
 namespace SimpleLobby
 {
     [BepInPlugin(PluginInfo.Guid, PluginInfo.Name, PluginInfo.Version)]
+    [BepInDependency("local.simplesell", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(LethalConfigCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         internal static new ManualLogSource Logger { get; private set; }

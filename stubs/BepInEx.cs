@@ -32,10 +32,22 @@ namespace BepInEx
         }
     }
 
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+            this.DependencyGUID = DependencyGUID;
+            this.Flags = Flags;
+        }
+    }
+
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -47,7 +59,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Instance = this };
+            Info = new PluginInfo { Metadata = meta };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
         }
@@ -59,19 +71,32 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+        // Other plugins in the plugins folder, not loaded yet.
+        private static readonly List<BepInPlugin> _found = new List<BepInPlugin>();
 
-        /// <summary>Lists another plugin as loaded, as the loader would once it has run.</summary>
-        public static void AddPlugin(string guid, string name, string version) =>
-            PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, name, version) };
+        /// <summary>Puts another plugin in the plugins folder; the next Load loads it in its turn.</summary>
+        public static void AddPlugin(string guid, string name, string version) => _found.Add(new BepInPlugin(guid, name, version));
 
-        /// <summary>Loads a plugin the way BepInEx does: a component on its own GameObject, so Awake runs.</summary>
+        /// <summary>Loads the plugins as BepInEx does, one at a time, each listed once it has loaded:
+        /// a plugin's dependencies first, the rest by GUID. T is a component on its own GameObject,
+        /// so Awake runs.</summary>
         public static T Load<T>() where T : BaseUnityPlugin
         {
+            string guid = typeof(T).GetCustomAttribute<BepInPlugin>().GUID;
+            var deps = typeof(T).GetCustomAttributes<BepInDependency>().Select(d => d.DependencyGUID).ToList();
+            foreach (BepInPlugin p in _found.Where(p => deps.Contains(p.GUID) || string.CompareOrdinal(p.GUID, guid) < 0).ToList()) List(p);
             var go = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(go);
             var plugin = go.AddComponent<T>();
-            PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+            PluginInfos[guid] = plugin.Info;
+            foreach (BepInPlugin p in _found.ToList()) List(p);
             return plugin;
+        }
+
+        private static void List(BepInPlugin p)
+        {
+            _found.Remove(p);
+            PluginInfos[p.GUID] = new PluginInfo { Metadata = p };
         }
     }
 }

@@ -452,6 +452,8 @@ public class GameNetworkManager : MonoBehaviour
     {
         if (result != Result.OK) return;
         currentLobby = lobby;
+        if (lobbyHostSettings.isLobbyPublic) lobby.SetPublic();
+        else lobby.SetFriendsOnly();
         lobby.SetData("name", steamLobbyName);
         lobby.SetData("vers", gameVersionNum.ToString());
         lobby.SetData("dmods", BepInEx.Bootstrap.Chainloader.PluginInfos.Count > 0 ? "t" : "f");

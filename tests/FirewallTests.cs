@@ -78,10 +78,15 @@ namespace SimpleLobby.Tests
         public void I1_Whitelisted_pre_start_lever_pull_and_landing_are_accepted_others_forged()
         {
             PersistedIdList.Whitelist.Add(AliceId, "Alice");
+            // The host's pull that the join guard holds back does not start the game.
+            ulong carol = RemoteClient.Join("Carol", CarolId, reportIn: false);
+            Lever.StartGame();
             RemoteClient.Rpc(_bob, Lever, "PlayLeverPullEffectsServerRpc", true);
             Assert.True(Log("FORGED PlayLeverPullEffectsServerRpc from Bob") && Log("before the host started the game"));
             Assert.True(PersistedIdList.Bans.Contains(BobId));
             Assert.False(Lever.leverHasBeenPulled);
+            RemoteClient.ReportIn(carol, CarolId);
+            Engine.Frame();
 
             RemoteClient.Rpc(_alice, Lever, "PlayLeverPullEffectsServerRpc", true);
             RemoteClient.Rpc(_alice, Round, "StartGameServerRpc");

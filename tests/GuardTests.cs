@@ -106,12 +106,13 @@ namespace SimpleLobby.Tests
             var bag = g.AddComponent<BeltBagItem>();
             bag.playerHeldBy = p;
             GrabbableObject scrap = Item("Brass bell", new Vector3(1, 0, 0), scrap: true);
-            for (int i = 0; i < 3; i++)
+            // Attempts 0.6 s apart: every second one is more than 1 s after the one that counted.
+            for (int i = 0; i < 6; i++)
             {
                 RemoteClient.Rpc(bob, bag, "TryAddObjectToBagServerRpc", scrap.NetworkObject, (int)p.playerClientId);
                 Assert.Empty(bag.objectsInBag);
                 Assert.False(PersistedIdList.Bans.Contains(BobId));
-                Engine.Run(1.1f);
+                Engine.Run(0.6f);
             }
             RemoteClient.Rpc(bob, bag, "TryAddObjectToBagServerRpc", scrap.NetworkObject, (int)p.playerClientId);
             Assert.True(Logged("FORGED TryAddObjectToBagServerRpc") && Logged("(strike 4)"));

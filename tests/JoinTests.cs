@@ -22,7 +22,6 @@ namespace SimpleLobby.Tests
             ulong bob = Join("Bob", BobId);
             Assert.False(In(bob));
             Assert.Equal("You are banned from this lobby.", Refusal(bob));
-            Assert.True(Features.JoinGuard.WasRefused(bob));
 
             // A claimed id on the list is refused too.
             ulong sneaky = RemoteClient.Join("Bobby", CarolId, BobId);
@@ -108,6 +107,8 @@ namespace SimpleLobby.Tests
             Engine.Run(36);
             Assert.False(In(carol));
             Assert.StartsWith("Joining took too long", Refusal(carol));
+            HUDManager.Instance.Type("/lobby log");
+            Assert.True(Said("join timed out: got a player slot but never reported in"));
         }
 
         [Fact]
@@ -117,6 +118,8 @@ namespace SimpleLobby.Tests
             Object.FindObjectOfType<StartMatchLever>().StartGame();
             ulong bob = Join("Bob", BobId);
             Assert.StartsWith("The ship isn't in orbit right now.", Refusal(bob));
+            Round.KickedClientIds.Add(76561190000000104);
+            Assert.Equal("You cannot rejoin after being kicked.", Refusal(Join("Dave", 76561190000000104)));
 
             ModConfig.AllowLateJoin.Value = false;
             Assert.Equal("Game has already started!", Refusal(Join("Carol", CarolId)));
@@ -159,17 +162,22 @@ namespace SimpleLobby.Tests
         public void C8_H1_H2_joins_leaves_and_refusals_are_logged()
         {
             PersistedIdList.Bans.Add(CarolId, "Carol");
+            string joinLog = Path.Combine(ConfigDir, "SimpleLobby.playerlog.txt");
+            int AliceLines() => File.ReadAllLines(joinLog).Count(l => l.EndsWith($"|{AliceId}|Alice"));
+            int before = AliceLines();
             ulong alice = Join("Alice", AliceId);
             ulong carol = Join("Carol", CarolId);
-            Engine.Run(4);
-            RemoteClient.Leave(alice);
+            RemoteClient.Leave(alice);   // before the 3-second sweep
             Assert.DoesNotContain(Net.Wire, m => m.To == carol);
+            Assert.Equal(before + 1, AliceLines());
+            Join("Alice", AliceId);      // back in the same session: still one line in the join log
+            Engine.Run(7);
+            Assert.Equal(before + 1, AliceLines());
             GameNetworkManager.Instance.Disconnect();
-            string log = File.ReadAllText(Features.LobbyLog.CurrentPath);
-            Assert.Contains("\"join\"", log);
-            Assert.Contains("\"leave\"", log);
-            Assert.Contains("\"join_refused\"", log);
-            Assert.Contains($"|{AliceId}|Alice", File.ReadAllText(Path.Combine(ConfigDir, "SimpleLobby.playerlog.txt")));
+            string[] log = File.ReadAllLines(Features.LobbyLog.CurrentPath);
+            Assert.Equal(2, log.Count(l => l.Contains("\"e\":\"join\"")));
+            Assert.Contains(log, l => l.Contains("\"e\":\"leave\""));
+            Assert.Contains(log, l => l.Contains("\"e\":\"join_refused\""));
         }
     }
 }

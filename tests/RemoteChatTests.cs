@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using SimpleLobby.Core;
 using SimpleLobby.Features;
@@ -41,6 +42,9 @@ namespace SimpleLobby.Tests
             Assert.Null(ChatUtil.Invoker);
             Assert.Null(ChatUtil.InvokerName);
             Assert.False(ChatUtil.BroadcastReplies);
+            string log = LobbyLog.CurrentPath;
+            GameNetworkManager.Instance.Disconnect();
+            Assert.Contains("\"cmd\":\"players\",\"by\":\"Alice\"", File.ReadAllText(log));
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace SimpleLobby.Tests
             Chainloader.AddPlugin("local.simplesell", "SimpleSell", "0.1.39");
             try
             {
-                new GameObject("BepInEx_Manager2").AddComponent<Plugin>();
+                Chainloader.Load<Plugin>();
                 Assert.Equal(before + 1, PatchCount());
                 Assert.True(Logged("SimpleLobby stands down"));
                 Host();
@@ -126,6 +126,7 @@ namespace SimpleLobby.Tests
                 Host();
                 ModConfig.KeepSteamLobby.Value = keep;
                 ModConfig.AllowLateJoin.Value = keep;
+                HUDManager.Instance.Type("/lobby friends");
                 SteamId lobby = Gnm.currentLobby.Value.Id;
                 Lever.StartGame();
                 Assert.Equal(keep, Gnm.currentLobby.HasValue);
@@ -138,6 +139,7 @@ namespace SimpleLobby.Tests
                 Assert.Equal(keep, Gnm.currentLobby.Value.Id == lobby);
                 Assert.True(Gnm.currentLobby.Value.Joinable);
                 Assert.Equal("true", Gnm.currentLobby.Value.GetData("joinable"));
+                Assert.Equal("friends", Gnm.currentLobby.Value.Visibility);
             }
         }
 
@@ -170,19 +172,31 @@ namespace SimpleLobby.Tests
         [Fact]
         public void H1_the_session_log_has_start_ship_event_kick_and_end()
         {
+            string dir = Path.Combine(ConfigDir, "SimpleLobby", "logs");
+            for (int i = 0; i < 31; i++)
+            {
+                string old = Path.Combine(dir, $"2020-01-01_0000{i:00}_old.jsonl");
+                File.WriteAllText(old, "{}\n");
+                File.SetLastWriteTimeUtc(old, new System.DateTime(2020, 1, 1).AddMinutes(i));
+            }
+            Host();
+            Assert.Equal(30, Directory.GetFiles(dir, "*.jsonl").Length);
+
             string lobby = Gnm.currentLobby.Value.Id.ToString();
             ulong bob = Join("Bob", BobId), carol = Join("Carol", CarolId);
             RemoteClient.Rpc(carol, Round, "SetDoorsClosedServerRpc", true);
             KickForModdedTraffic(bob);
+            HUDManager.Instance.Type("/ban Carol");
             Gnm.Disconnect();
-            string file = Assert.Single(Directory.GetFiles(Path.Combine(ConfigDir, "SimpleLobby", "logs"), "*_" + lobby[^6..] + ".jsonl"));
+            string file = Assert.Single(Directory.GetFiles(dir, "*_" + lobby[^6..] + ".jsonl"));
             string[] lines = File.ReadAllLines(file);
             Assert.StartsWith("{\"t\":", lines[0]);
             Assert.Contains("\"e\":\"session_start\"", lines[0]);
             Assert.Contains(lines, l => l.Contains("\"e\":\"ship\"") && l.Contains("\"name\":\"Carol\"") && l.Contains("\"what\":\"doors closed\""));
             Assert.Contains(lines, l => l.Contains("\"e\":\"kick\"") && l.Contains("\"name\":\"Bob\""));
+            Assert.Contains(lines, l => l.Contains("\"e\":\"ban\"") && l.Contains("\"name\":\"Carol\""));
             Assert.Contains("\"e\":\"session_end\"", lines[^1]);
-            Assert.Contains("\"kicks\":1", lines[^1]);
+            Assert.Contains("\"kicks\":2", lines[^1]);
         }
 
         [Fact]

@@ -47,15 +47,19 @@ namespace SimpleLobby.Features
             string raw = Strip(text, ModConfig.CommandPrefix.Value) ?? Strip(text, ModConfig.AltCommandPrefix.Value);
             if (raw == null || p == null || !WhitelistPerks.IsWhitelistedClient(s, p)) return false;
             string[] parts = raw.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length == 0 || !CommandRouter.IsCommandAllowed(CommandRouter.CanonicalVerb(parts[0].ToLowerInvariant())))
-                return false;
+            string verb = parts.Length == 0 ? null : CommandRouter.CanonicalVerb(parts[0].ToLowerInvariant());
+            if (!CommandRouter.IsCommandAllowed(verb)) return false;
 
             bool handled;
             _running = true;
             ChatUtil.Invoker = p;
             ChatUtil.InvokerName = string.IsNullOrEmpty(p.playerUsername) ? LobbyGuard.ResolveName(s) : p.playerUsername;
             ChatUtil.BroadcastReplies = true;
-            try { handled = CommandRouter.Route(raw); }
+            try
+            {
+                handled = CommandRouter.Route(raw);
+                if (handled) LobbyLog.Cmd(verb, ChatUtil.InvokerName);
+            }
             finally
             {
                 _running = false;
@@ -86,13 +90,7 @@ namespace SimpleLobby.Features
 
                 if (ModConfig.FirewallEnabled.Value)
                 {
-                    // A vanilla game always sends its own slot; another player's is a spoofed id.
-                    if (p != null && playerId != (int)p.playerClientId)
-                    {
-                        RpcFirewall.Forged(s, p, "AddPlayerChatMessageServerRpc",
-                            "spoofed player id " + playerId + " (own slot " + p.playerClientId + ")");
-                        return false;
-                    }
+                    if (p != null && RpcFirewall.Spoofed(s, p, "AddPlayerChatMessageServerRpc", playerId)) { return false; }
                     string why = p == null ? "sender is not a registered player yet" : ChatGuard.TooLong(chatMessage);
                     if (!Gaps012.Decide(s, p, "AddPlayerChatMessageServerRpc", why)) { return false; }
                 }

@@ -40,7 +40,7 @@ namespace SimpleLobby.Features
                 h.Patch(AccessTools.Method(typeof(StartOfRound), nameof(StartOfRound.Update)),
                     postfix: new HarmonyMethod(typeof(JoinGuard), nameof(Tick)));
                 h.Patch(AccessTools.Method(typeof(GameNetworkManager), nameof(GameNetworkManager.Singleton_OnClientDisconnectCallback)),
-                    postfix: new HarmonyMethod(typeof(JoinGuard), nameof(Left)));
+                    prefix: new HarmonyMethod(typeof(JoinGuard), nameof(Left)));
                 n += 5;
             }
             catch (Exception e) { Plugin.Logger.LogError("[JoinGuard] NOT installed: " + e.Message); }
@@ -89,8 +89,9 @@ namespace SimpleLobby.Features
                 ulong real = TrueSteamId.For(clientId);
                 if (!response.Approved)
                 {
-                    // Vanilla refused; outside the late-join window the joiner is told why.
-                    string late = gnm.gameHasStarted ? LateJoin.RefusalReason() : null;
+                    // Vanilla refused; a joiner refused as the game has started, outside the
+                    // late-join window, is told why.
+                    string late = response.Reason == "Game has already started!" ? LateJoin.RefusalReason() : null;
                     Refuse(clientId, real, claimed, response, late ?? response.Reason);
                     return;
                 }
@@ -213,7 +214,9 @@ namespace SimpleLobby.Features
                     id => sor.ClientPlayerList.ContainsKey(id), out ulong who);
                 if (outcome == JoinQueueCore.Outcome.TimedOutDrop)
                 {
-                    Plugin.Logger.LogWarning($"[JoinGuard] client {who} never got into a player slot: disconnected so they can retry.");
+                    string what = sor.ClientPlayerList.ContainsKey(who) ? "got a player slot but never reported in" : "never got into a player slot";
+                    Plugin.Logger.LogWarning($"[JoinGuard] client {who} {what}: disconnected so they can retry.");
+                    LobbyLog.Kick(who, "join timed out: " + what);
                     _letIn.Remove(who);
                     nm.DisconnectClient(who, "Joining timed out. Try again.");
                 }
@@ -248,26 +251,48 @@ namespace SimpleLobby.Features
             catch (Exception e) { Plugin.Logger.LogError($"[JoinGuard.Tick] {e}"); }
         }
 
+        // Before the game clears the leaver's slot: a visit shorter than the sweep is logged too.
         private static void Left(ulong clientId)
         {
-            _queue.Forget(clientId);
-            _letIn.Remove(clientId);
-            LobbyLog.Left(clientId);
+            try
+            {
+                LobbyLog.NoteLobbyPlayers();
+                PlayerJoinLog.LogLobbyPlayers();
+                _queue.Forget(clientId);
+                _letIn.Remove(clientId);
+                LobbyLog.Left(clientId);
+            }
+            catch (Exception e) { Plugin.Logger.LogError($"[JoinGuard.Left] {e}"); }
         }
     }
 
     internal static class PlayerValuesReport
     {
-        internal static bool Prefix() { JoinGuard.Report(JoinQueueCore.Report.PlayerValues); return true; }
+        internal static bool Prefix()
+        {
+            try { JoinGuard.Report(JoinQueueCore.Report.PlayerValues); }
+            catch (Exception e) { Plugin.Logger.LogError($"[PlayerValuesReport] {e}"); }
+            return true;
+        }
     }
 
     internal static class HeldObjectsReport
     {
-        internal static bool Prefix() { JoinGuard.Report(JoinQueueCore.Report.HeldObjects); return true; }
+        internal static bool Prefix()
+        {
+            try { JoinGuard.Report(JoinQueueCore.Report.HeldObjects); }
+            catch (Exception e) { Plugin.Logger.LogError($"[HeldObjectsReport] {e}"); }
+            return true;
+        }
     }
 
     internal static class LevelsReport
     {
-        internal static bool Prefix() { JoinGuard.Report(JoinQueueCore.Report.Levels); return true; }
+        internal static bool Prefix()
+        {
+            try { JoinGuard.Report(JoinQueueCore.Report.Levels); }
+            catch (Exception e) { Plugin.Logger.LogError($"[LevelsReport] {e}"); }
+            return true;
+        }
     }
 }

@@ -135,6 +135,14 @@ namespace SimpleLobby.Features
             else LobbyGuard.OnModdedTraffic(s, "forged " + rpc);
         }
 
+        // A vanilla game always sends its own player slot; another one is a spoofed id (forged).
+        internal static bool Spoofed(ulong s, PlayerControllerB p, string rpc, int playerId)
+        {
+            if (playerId == (int)p.playerClientId) return false;
+            Forged(s, p, rpc, "spoofed player id " + playerId + " (theirs is " + p.playerClientId + ")");
+            return true;
+        }
+
         internal static void Reset()
         {
             _calls.Clear();

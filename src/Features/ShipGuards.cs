@@ -17,9 +17,6 @@ namespace SimpleLobby.Features
         // Who pulled the lever and when (realtimeSinceStartup), and when anyone did, the host included.
         internal static readonly Dictionary<ulong, float> Pulls = new Dictionary<ulong, float>();
         internal static float LastPull = float.NegativeInfinity;
-        // The game has started this session: the host's own landing request, or a whitelisted
-        // player's accepted one. Before it, only the host and whitelisted players may pull the lever.
-        internal static bool Started;
 
         internal static int Install(Harmony h)
         {
@@ -39,7 +36,6 @@ namespace SimpleLobby.Features
         {
             Pulls.Clear();
             LastPull = float.NegativeInfinity;
-            Started = false;
         }
 
         internal static float LeverDist(PlayerControllerB p)
@@ -47,9 +43,6 @@ namespace SimpleLobby.Features
             StartMatchLever lever = UnityEngine.Object.FindObjectOfType<StartMatchLever>();
             return lever == null ? float.MaxValue : Vector3.Distance(p.transform.position, lever.transform.position);
         }
-
-        internal static float TerminalDist(PlayerControllerB p) =>
-            RpcFirewall.TerminalDist(p, UnityEngine.Object.FindObjectOfType<Terminal>());
 
         // Lets the request through, logged with [Firewall] LogAllowed.
         internal static bool Allow(ulong s, PlayerControllerB p, string rpc, string what)
@@ -74,7 +67,7 @@ namespace SimpleLobby.Features
 
                 string why = Gaps012.Basic(s, p, "lever", 6, 5f, false);
                 if (why != null) { return Gaps012.Decide(s, p, "PlayLeverPullEffectsServerRpc", why); }
-                if (!ShipGuards.Started)
+                if (!GameNetworkManager.Instance.gameHasStarted)
                 {
                     // A vanilla client's lever does nothing before the game has started; only a
                     // whitelisted player running SimpleLobby (TrustedLeverPatch) can pull it then.
@@ -104,12 +97,7 @@ namespace SimpleLobby.Features
             try
             {
                 ulong s; PlayerControllerB p;
-                if (!RpcFirewall.Remote(out s, out p))
-                {
-                    // The host's own request (not a remote one let through with the firewall off).
-                    if (!RpcFirewall.CurrentRemote(out _, out _)) { ShipGuards.Started = true; }
-                    return true;
-                }
+                if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
                 string why = Gaps012.Basic(s, p, "landing", 3, 5f, false);
                 if (why != null) { return Gaps012.Decide(s, p, "StartGameServerRpc", why); }
@@ -127,9 +115,8 @@ namespace SimpleLobby.Features
                 why = !ShipGuards.Pulls.TryGetValue(s, out t) || now - t > window ? "sender did not pull the lever (someone else did)"
                     : ShipGuards.LeverDist(p) > ModConfig.LeverRange.Value ? "sender is not at the lever" : null;
                 if (!Gaps012.Decide(s, p, "StartGameServerRpc", why)) { return false; }
-                if (!ShipGuards.Started)
+                if (!GameNetworkManager.Instance.gameHasStarted)
                 {
-                    ShipGuards.Started = true;
                     Plugin.Logger.LogInfo($"[RpcFirewall] whitelisted {RpcFirewall.Who(s, p)} started the game before the host: accepted.");
                 }
                 return ShipGuards.Allow(s, p, "StartGameServerRpc", "landing");
@@ -153,11 +140,7 @@ namespace SimpleLobby.Features
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
                 string why = Gaps012.Basic(s, p, "takeoff", 3, 5f, false);
-                if (why == null && playerClientId != (int)p.playerClientId)
-                {
-                    RpcFirewall.Forged(s, p, "EndGameServerRpc", "spoofed player id " + playerClientId + " (theirs is " + p.playerClientId + ")");
-                    return false;
-                }
+                if (why == null && RpcFirewall.Spoofed(s, p, "EndGameServerRpc", playerClientId)) { return false; }
                 if (why == null && ShipGuards.LeverDist(p) > ModConfig.LeverRange.Value) { why = "sender is not at the lever"; }
                 return Gaps012.Decide(s, p, "EndGameServerRpc", why);
             }
@@ -205,7 +188,7 @@ namespace SimpleLobby.Features
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
                 string why = Gaps012.Basic(s, p, "buy-unlockable", 5, 5f, false)
-                    ?? (ShipGuards.TerminalDist(p) > ModConfig.TerminalRange.Value ? "sender is not at the terminal" : null);
+                    ?? (RpcFirewall.TerminalDist(p, UnityEngine.Object.FindObjectOfType<Terminal>()) > ModConfig.TerminalRange.Value ? "sender is not at the terminal" : null);
                 if (!Gaps012.Decide(s, p, "BuyShipUnlockableServerRpc", why)) { return false; }
                 return ShipGuards.Allow(s, p, "BuyShipUnlockableServerRpc", "unlockable #" + unlockableID);
             }
@@ -229,7 +212,7 @@ namespace SimpleLobby.Features
 
                 int n = __instance.levels?.Length ?? 0;
                 string why = Gaps012.Basic(s, p, "route", 5, 5f, false)
-                    ?? (ShipGuards.TerminalDist(p) > ModConfig.TerminalRange.Value ? "sender is not at the terminal"
+                    ?? (RpcFirewall.TerminalDist(p, UnityEngine.Object.FindObjectOfType<Terminal>()) > ModConfig.TerminalRange.Value ? "sender is not at the terminal"
                     : levelID < 0 || levelID >= n ? "no level #" + levelID + " (has " + n + ")" : null);
                 if (!Gaps012.Decide(s, p, "ChangeLevelServerRpc", why)) { return false; }
                 return ShipGuards.Allow(s, p, "ChangeLevelServerRpc", "route to " + __instance.levels[levelID].PlanetName);
@@ -253,11 +236,7 @@ namespace SimpleLobby.Features
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
                 string why = Gaps012.Basic(s, p, "place-furniture", 10, 5f, false);
-                if (why == null && playerWhoMoved != (int)p.playerClientId)
-                {
-                    RpcFirewall.Forged(s, p, "PlaceShipObjectServerRpc", "spoofed player id " + playerWhoMoved + " (theirs is " + p.playerClientId + ")");
-                    return false;
-                }
+                if (why == null && RpcFirewall.Spoofed(s, p, "PlaceShipObjectServerRpc", playerWhoMoved)) { return false; }
                 if (why == null && !Gaps012.InsideShipRoomBy(newPosition, ModConfig.FurnitureBoundsMargin.Value)) { why = "placed outside the ship room at " + newPosition; }
                 return Gaps012.Decide(s, p, "PlaceShipObjectServerRpc", why);
             }
@@ -280,11 +259,7 @@ namespace SimpleLobby.Features
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
                 string why = Gaps012.Basic(s, p, "store-furniture", 10, 5f, false);
-                if (why == null && playerWhoStored != (int)p.playerClientId)
-                {
-                    RpcFirewall.Forged(s, p, "StoreObjectServerRpc", "spoofed player id " + playerWhoStored + " (theirs is " + p.playerClientId + ")");
-                    return false;
-                }
+                if (why == null && RpcFirewall.Spoofed(s, p, "StoreObjectServerRpc", playerWhoStored)) { return false; }
                 // UnstorableName names the terminal too (Gaps012.IsTerminal).
                 string name = why == null ? Gaps012.UnstorableName(objectRef) : null;
                 if (name != null) { why = name + " can't be stored"; }

@@ -22,13 +22,13 @@ namespace SimpleLobby.Features
         }
 
         // The first offense is refused with the warning; `strikes` more are forged (an auto-ban with
-        // BanForgedRpc). Attempts within 1 s of the last count as one; 0 strikes never bans.
+        // BanForgedRpc). Attempts within 1 s of the one that counted count as one; 0 strikes never bans.
         internal static void Offense(ulong s, PlayerControllerB p, string key, string rpc, string why, string warning, int strikes)
         {
             float now = Time.realtimeSinceStartup;
             _offenses.TryGetValue((s, key), out var o);
             int count = o.count > 0 && now - o.last < 1f ? o.count : o.count + 1;
-            _offenses[(s, key)] = (count, now);
+            if (count != o.count) _offenses[(s, key)] = (count, now);
             if (strikes > 0 && count > strikes)
             {
                 RpcFirewall.Forged(s, p, rpc, why + " (strike " + count + ")");

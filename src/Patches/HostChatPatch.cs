@@ -29,8 +29,7 @@ namespace SimpleLobby.Patches
                 if (!CommandRouter.Route(command)) return true;
 
                 // Route only claims lines whose first word is a verb it knows.
-                string verb = command.Trim().Split(' ')[0].ToLowerInvariant();
-                LobbyLog.Cmd(CommandRouter.CanonicalVerb(verb) ?? verb, "host");
+                LobbyLog.Cmd(CommandRouter.CanonicalVerb(command.Trim().Split(' ')[0].ToLowerInvariant()), "host");
                 // Cleared and closed as vanilla leaves the box after sending; the check above it
                 // (shorter than 50) is skipped, so a command up to HostChatLimit still runs.
                 __instance.chatTextField.text = "";

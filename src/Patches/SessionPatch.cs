@@ -41,7 +41,17 @@ namespace SimpleLobby.Patches
     internal static class SessionEndPatch
     {
         [HarmonyPostfix]
-        static void Postfix() => LobbyLog.SessionEnd("left the lobby");
+        static void Postfix()
+        {
+            try
+            {
+                LobbyLog.SessionEnd("left the lobby");
+            }
+            catch (Exception ex)
+            {
+                Plugin.Logger.LogError($"[SessionEndPatch] {ex}");
+            }
+        }
     }
 
     /*
@@ -54,10 +64,17 @@ namespace SimpleLobby.Patches
         [HarmonyPostfix]
         static void Postfix(ulong clientId)
         {
-            NetworkManager nm = NetworkManager.Singleton;
-            if (nm == null || nm.IsServer || clientId != nm.LocalClientId) return;
-            LateJoinSync.Register();
-            WhitelistPerks.Register();
+            try
+            {
+                NetworkManager nm = NetworkManager.Singleton;
+                if (nm == null || nm.IsServer || clientId != nm.LocalClientId) return;
+                LateJoinSync.Register();
+                WhitelistPerks.Register();
+            }
+            catch (Exception ex)
+            {
+                Plugin.Logger.LogError($"[ClientConnectedPatch] {ex}");
+            }
         }
     }
 
@@ -71,12 +88,20 @@ namespace SimpleLobby.Patches
         [HarmonyPrefix]
         static bool Prefix(GameNetworkManager __instance)
         {
-            NetworkManager nm = NetworkManager.Singleton;
-            if (!LateJoin.KeepLobby || nm == null || !nm.IsHost || !__instance.currentLobby.HasValue) return true;
-            __instance.SetLobbyJoinable(false);
-            LateJoin.ResetPushState();
-            Plugin.Logger.LogInfo("[LateJoin] kept the Steam lobby at the first landing (closed until orbit).");
-            return false;
+            try
+            {
+                NetworkManager nm = NetworkManager.Singleton;
+                if (!LateJoin.KeepLobby || nm == null || !nm.IsHost || !__instance.currentLobby.HasValue) return true;
+                __instance.SetLobbyJoinable(false);
+                LateJoin.ResetPushState();
+                Plugin.Logger.LogInfo("[LateJoin] kept the Steam lobby at the first landing (closed until orbit).");
+                return false;
+            }
+            catch (Exception ex)
+            {
+                Plugin.Logger.LogError($"[KeepSteamLobbyPatch] {ex}");
+                return true;
+            }
         }
     }
 }
