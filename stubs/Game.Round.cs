@@ -1,7 +1,8 @@
 // Stand-in for the game's own classes (Assembly-CSharp): hosting, the ship scene and its round, chat,
-// the terminal, the lever and the crew list. Plain fields and methods, with the parameter names that
-// patches bind to; each server RPC that a guard or patch names has its netcode handler. The game's flow
-// exists only where SimpleLobby passes through it (../shared/HOST.md).
+// the terminal, the lever and the crew list; and for the types of its libraries that they name: Unity's
+// Input System (InputAction), TextMeshPro (TMP_InputField) and DunGen (DungeonFlow). Plain fields and
+// methods, with the parameter names that patches bind to; each server RPC that a guard or patch names
+// has its netcode handler. The game's flow exists only where SimpleLobby passes through it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,11 +15,6 @@ using Steamworks.Data;
 using Unity.Netcode;
 using UnityEngine;
 using static Unity.Netcode.NetworkBehaviour;
-
-namespace UnityEngine
-{
-    public class AudioClip : Object { }
-}
 
 namespace UnityEngine.InputSystem
 {

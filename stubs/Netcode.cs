@@ -177,8 +177,6 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
 
@@ -290,10 +288,7 @@ namespace Unity.Netcode
         public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new Dictionary<ulong, NetworkObject>();
     }
 
-    public class NetworkClient
-    {
-        public ulong ClientId;
-    }
+    public class NetworkClient { }
 
     public abstract class NetworkTransport : MonoBehaviour { }
 
@@ -380,7 +375,7 @@ namespace Unity.Netcode
         {
             IsServer = IsHost = IsClient = IsListening = true;
             LocalClientId = ServerClientId;
-            ConnectedClients[LocalClientId] = new NetworkClient { ClientId = LocalClientId };
+            ConnectedClients[LocalClientId] = new NetworkClient();
             return true;
         }
 
@@ -426,7 +421,7 @@ namespace Unity.Netcode
                 _pending.Remove(kv.Key);
                 if (kv.Value.Approved)
                 {
-                    ConnectedClients[kv.Key] = new NetworkClient { ClientId = kv.Key };
+                    ConnectedClients[kv.Key] = new NetworkClient();
                     // The joiner is sent the world; an object linked to a parent that no longer
                     // exists makes that fail, and the joiner never gets its player.
                     if (SpawnManager.SpawnedObjects.Values.Any(o => o.m_LatestParent is ulong p && !SpawnManager.SpawnedObjects.ContainsKey(p)))

@@ -1,6 +1,7 @@
-// Stand-in for the Unity engine (UnityEngine.CoreModule / PhysicsModule): objects, GameObjects with
-// components and a transform hierarchy, object search, a clock that the host advances frame by frame,
-// Update calls and coroutines. Only what SimpleLobby and the stand-in game use.
+// Stand-in for the Unity engine (UnityEngine.CoreModule / PhysicsModule / AudioModule): objects,
+// GameObjects with components and a transform hierarchy, object search, a clock that the host advances
+// frame by frame, Update calls and coroutines, audio clips. Only what SimpleLobby and the stand-in game
+// use.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -267,6 +268,8 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer { }
 
+    public class AudioClip : Object { }
+
     public struct RaycastHit
     {
         public Vector3 point;
@@ -296,7 +299,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public static int Min(int a, int b) => Math.Min(a, b);
-        public static float Min(float a, float b) => Math.Min(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
     }
 

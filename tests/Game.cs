@@ -30,7 +30,7 @@ namespace SimpleLobby.Tests
             Directory.CreateDirectory(ConfigDir);
             BepInEx.Paths.ConfigPath = ConfigDir;
             File.WriteAllText(Path.Combine(ConfigDir, "local.simplesell.cfg"),
-                "[Lobby]\nBannedPlayers = 76561190000000666|Mallory\nGuardMode = Kick\n[General]\nCommandPrefix = /\nSellKey = 9\n");
+                "[Lobby]\nBannedPlayers = 76561190000000666|Mallory\nGuardMode = Kick\nAllowLateJoin = true\nWhitelistedCommands = stock, time\n[General]\nCommandPrefix = /\nSellKey = 9\n");
             File.WriteAllText(Path.Combine(ConfigDir, "SimpleSell.playerlog.txt"), "2026-12-01 20:00|76561190000000777|Oldtimer\r\n");
             ManualLogSource.Print = System.Environment.GetEnvironmentVariable("SIMPLELOBBY_LOG") == "1";
             Chainloader.AddPlugin(LethalConfigCompat.Guid, "LethalConfig", "1.4.6");

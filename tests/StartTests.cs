@@ -16,10 +16,10 @@ namespace SimpleLobby.Tests
             string cfg = AwakeConfig;
             Assert.Contains("HostChatLimit = 120", cfg);
             Assert.Contains("76561190000000666|Mallory", cfg);
-            Assert.Contains("WhitelistedCommands = stock, time, overtime, gear, organize, merge, buy, credits", cfg);
+            Assert.Contains("WhitelistedCommands = stock, time, overtime, buy, credits", cfg);
+            Assert.Contains("AllowLateJoin = false", cfg);
             Assert.True(File.Exists(Path.Combine(ConfigDir, "SimpleLobby.playerlog.txt")));
             Assert.True(Logged("[Migration] copied"));
-            Assert.False(ModConfig.AllowLateJoin.Value);
             Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.Name == "SetDoorsClosedServerRpc");
             Assert.True(Logged("guard(s) installed"));
         }
