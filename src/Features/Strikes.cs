@@ -22,7 +22,7 @@ namespace SimpleLobby.Features
         }
 
         // The first offense is refused with the warning; `strikes` more are forged (an auto-ban with
-        // BanForgedRpc). Attempts within 1 s of the one that counted count as one; 0 strikes never bans.
+        // BanForgedRpc). Attempts less than 1 s after the last one that counted are one; 0 strikes never bans.
         internal static void Offense(ulong s, PlayerControllerB p, string key, string rpc, string why, string warning, int strikes)
         {
             float now = Time.realtimeSinceStartup;
