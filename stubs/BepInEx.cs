@@ -35,14 +35,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { SoftDependency = 2 }
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { this.DependencyGUID = DependencyGUID; }
     }
 
     public class PluginInfo
