@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using SimpleLobby.Core;
 using SimpleLobby.Features;
+using UnityEngine;
 using Xunit;
 using static SimpleLobby.Tests.Game;
 
@@ -117,6 +118,19 @@ namespace SimpleLobby.Tests
             Assert.False(Said("it's a mansion") || Said("interior: Mansion"));
             Assert.False(Relayed(PlayerRelay, "mansion") || Relayed(SystemRelay, "Mansion"));
             Assert.True(Said("carried info a vanilla player can't get"));
+
+            // Seen from the ship: a true count of a compound name; a name inside it ("giant",
+            // "hoarding") is neither counted nor a second name.
+            for (int i = 0; i < 2; i++)
+                RoundManager.Instance.SpawnedEnemies.Add(new GameObject("Kiwi").AddComponent<EnemyAI>());
+            RoundManager.Instance.SpawnedEnemies.ForEach(e => e.enemyType = new EnemyType { enemyName = "Giant Kiwi", isOutsideEnemy = true });
+            Round.StartGame();
+            Engine.Run(3);
+            RemoteClient.Say(_alice, "2 giant sapsuckers, no giant");
+            RemoteClient.Say(_alice, "3 giant sapsuckers");
+            RemoteClient.Say(_alice, "watch out, a hoarding bug inside");
+            Assert.True(Said("Alice: 2 giant sapsuckers, no giant") && Said("Alice: watch out, a hoarding bug inside"));
+            Assert.False(Said("Alice: 3 giant sapsuckers"));
         }
     }
 }

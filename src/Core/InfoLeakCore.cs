@@ -91,7 +91,11 @@ namespace SimpleLobby.Core
 
         private static List<string> Found(string lower, List<string> terms)
         {
-            return terms.Where(t => HasTerm(lower, t)).ToList();
+            var found = terms.Where(t => HasTerm(lower, t)).ToList();
+            // A name seen only inside a longer name found ("hoarding" in "hoarding bug") is not a
+            // second name.
+            return found.Where(t => HasTerm(found.Where(o => o.Length > t.Length)
+                .Aggregate(lower, (s, o) => s.Replace(o, " ")), t)).ToList();
         }
 
         // "2 bracken" or "bracken x2" -> bracken 2; one count per enemy.
@@ -119,6 +123,9 @@ namespace SimpleLobby.Core
                 if (!int.TryParse(digits, out n) || keys.Contains(EnemyKey(name))) continue;
                 keys.Add(EnemyKey(name));
                 result[name] = n;
+                // The match is blanked, so a shorter name inside it ("giant" in "2 giant
+                // sapsuckers") takes no count of its own.
+                lower = lower.Remove(m.Index, m.Length).Insert(m.Index, new string(' ', m.Length));
             }
             return result;
         }

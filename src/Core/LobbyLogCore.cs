@@ -168,7 +168,7 @@ namespace SimpleLobby.Core
         {
             var sb = new StringBuilder(160);
             sb.Append("{\"t\":\"")
-              .Append(t.ToString("yyyy-MM-dd'T'HH:mm:ss.fffzzz"))
+              .Append(t.ToString("yyyy-MM-dd'T'HH:mm:ss.fffzzz", CultureInfo.InvariantCulture))
               .Append("\",\"e\":");
             Str(sb, e, 32);
             if (fields != null)
@@ -191,7 +191,7 @@ namespace SimpleLobby.Core
             }
             // Fixed-shape fallback: can never exceed 512 by construction.
             var sb2 = new StringBuilder();
-            sb2.Append("{\"t\":\"").Append(t.ToString("yyyy-MM-dd'T'HH:mm:ss.fffzzz")).Append("\",\"e\":");
+            sb2.Append("{\"t\":\"").Append(t.ToString("yyyy-MM-dd'T'HH:mm:ss.fffzzz", CultureInfo.InvariantCulture)).Append("\",\"e\":");
             Str(sb2, e, 32);
             sb2.Append(",\"cut\":true}");
             return sb2.ToString();

@@ -43,7 +43,7 @@ internal static class BagRule
                 string name = eq >= 0 ? s.Substring(eq + 1).Trim() : null;
                 // "5=Foo, 7, Bar" gives id 5 named Foo, id 7 with any name, and any id named Bar.
                 if (int.TryParse(id, out int n)) list.Add((n, string.IsNullOrEmpty(name) ? null : name));
-                else list.Add((int.MinValue, s)); // typo'd id: still matchable by name
+                else list.Add((int.MinValue, string.IsNullOrEmpty(name) ? s : name)); // typo'd id: still matchable by name
             }
             _allow = list; _allowRaw = raw;
         }

@@ -144,7 +144,7 @@ namespace SimpleLobby.Features
             var ctx = new InfoLeakCore.Context
             {
                 Now      = Time.realtimeSinceStartup,
-                LandedAt = landed ? _landedAt : -1f,
+                LandedAt = landed ? (_wasLanded ? _landedAt : Time.realtimeSinceStartup) : -1f,
                 SenderName = p?.playerUsername ?? "",
                 OtherPlayerNames = sorC?.allPlayerScripts == null ? new string[0]
                     : sorC.allPlayerScripts.Where(x => x != null && x != p && x.isPlayerControlled).Select(x => x.playerUsername).ToArray(),

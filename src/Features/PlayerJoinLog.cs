@@ -59,14 +59,15 @@ namespace SimpleLobby.Features
                     // Logging before the username arrives would record an empty or default name.
                     if (!pc.sentPlayerValues) continue; // wait for client to broadcast username
 
-                    // Added only after every skip check, so a player skipped now is retried on a
-                    // later call.
-                    if (!_loggedThisSession.Add(pc.playerSteamId)) continue; // already logged
+                    // Added only once the line is written, so a player skipped now, or whose line
+                    // could not be written, is retried on a later call.
+                    if (_loggedThisSession.Contains(pc.playerSteamId)) continue; // already logged
 
                     // Format is time|steamid|name; the readers split on '|', so a name containing
                     // '|' yields extra fields.
                     File.AppendAllText(LogPath,
                         $"{DateTime.Now:yyyy-MM-dd HH:mm}|{pc.playerSteamId}|{pc.playerUsername}\r\n");
+                    _loggedThisSession.Add(pc.playerSteamId);
                 }
             }
             catch (Exception e) { Plugin.Logger.LogError($"[PlayerJoinLog] {e}"); }
