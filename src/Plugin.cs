@@ -38,7 +38,7 @@ namespace SimpleLobby
 
             harmony.PatchAll(typeof(Plugin).Assembly);
             int patched = harmony.GetPatchedMethods().Count();
-            int guards = Gaps012.Install(harmony) + ShipGuards.Install(harmony) + ItemFirewall.Install(harmony)
+            int guards = RpcGuards.Install(harmony) + ShipGuards.Install(harmony) + ItemFirewall.Install(harmony)
                 + NetGuard.Install(harmony) + JoinGuard.Install(harmony) + ChatGuard.Install(harmony);
 
             if (Chainloader.PluginInfos.ContainsKey(LethalConfigCompat.Guid)) LethalConfigCompat.Register();

@@ -92,7 +92,7 @@ namespace SimpleLobby.Features
                 {
                     if (p != null && RpcFirewall.Spoofed(s, p, "AddPlayerChatMessageServerRpc", playerId)) { return false; }
                     string why = p == null ? "sender is not a registered player yet" : ChatGuard.TooLong(chatMessage);
-                    if (!Gaps012.Decide(s, p, "AddPlayerChatMessageServerRpc", why)) { return false; }
+                    if (!RpcGuards.Decide(s, p, "AddPlayerChatMessageServerRpc", why)) { return false; }
                 }
                 if (ChatGuard.RunCommand(s, p, chatMessage)) { return false; }
                 return ScrapGuard.AllowPlayerChat(s, p, chatMessage);
@@ -117,7 +117,7 @@ namespace SimpleLobby.Features
 
                 // A system line names no player slot, so only its length is the firewall's concern.
                 if (ModConfig.FirewallEnabled.Value
-                    && !Gaps012.Decide(s, p, "AddTextMessageServerRpc", ChatGuard.TooLong(chatMessage))) { return false; }
+                    && !RpcGuards.Decide(s, p, "AddTextMessageServerRpc", ChatGuard.TooLong(chatMessage))) { return false; }
                 return ScrapGuard.AllowSystemLine(s, p, chatMessage);
             }
             catch (Exception ex)

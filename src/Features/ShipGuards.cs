@@ -9,7 +9,7 @@ namespace SimpleLobby.Features
 {
     /*
      * [Firewall]: the game's own server RPCs for landing, takeoff, purchases,
-     * routing and furniture. Same shape as Gaps012: a prefix on the host that
+     * routing and furniture. Same shape as RpcGuards: a prefix on the host that
      * refuses what the remote sender could not honestly ask for.
      */
     internal static class ShipGuards
@@ -65,8 +65,8 @@ namespace SimpleLobby.Features
                 // The host's own pull counts for the leverless check too.
                 if (!RpcFirewall.Remote(out s, out p)) { ShipGuards.LastPull = now; return true; }
 
-                string why = Gaps012.Basic(s, p, "lever", 6, 5f, false);
-                if (why != null) { return Gaps012.Decide(s, p, "PlayLeverPullEffectsServerRpc", why); }
+                string why = RpcGuards.Basic(s, p, "lever", 6, 5f, false);
+                if (why != null) { return RpcGuards.Decide(s, p, "PlayLeverPullEffectsServerRpc", why); }
                 if (!GameNetworkManager.Instance.gameHasStarted)
                 {
                     // A vanilla client's lever does nothing before the game has started; only a
@@ -99,8 +99,8 @@ namespace SimpleLobby.Features
                 ulong s; PlayerControllerB p;
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
-                string why = Gaps012.Basic(s, p, "landing", 3, 5f, false);
-                if (why != null) { return Gaps012.Decide(s, p, "StartGameServerRpc", why); }
+                string why = RpcGuards.Basic(s, p, "landing", 3, 5f, false);
+                if (why != null) { return RpcGuards.Decide(s, p, "StartGameServerRpc", why); }
                 float now = Time.realtimeSinceStartup, window = ModConfig.LeverPullWindowSeconds.Value;
                 if (now - ShipGuards.LastPull > window)
                 {
@@ -114,7 +114,7 @@ namespace SimpleLobby.Features
                 float t;
                 why = !ShipGuards.Pulls.TryGetValue(s, out t) || now - t > window ? "sender did not pull the lever (someone else did)"
                     : ShipGuards.LeverDist(p) > ModConfig.LeverRange.Value ? "sender is not at the lever" : null;
-                if (!Gaps012.Decide(s, p, "StartGameServerRpc", why)) { return false; }
+                if (!RpcGuards.Decide(s, p, "StartGameServerRpc", why)) { return false; }
                 if (!GameNetworkManager.Instance.gameHasStarted)
                 {
                     Plugin.Logger.LogInfo($"[RpcFirewall] whitelisted {RpcFirewall.Who(s, p)} started the game before the host: accepted.");
@@ -139,10 +139,10 @@ namespace SimpleLobby.Features
                 ulong s; PlayerControllerB p;
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
-                string why = Gaps012.Basic(s, p, "takeoff", 3, 5f, false);
+                string why = RpcGuards.Basic(s, p, "takeoff", 3, 5f, false);
                 if (why == null && RpcFirewall.Spoofed(s, p, "EndGameServerRpc", playerClientId)) { return false; }
                 if (why == null && ShipGuards.LeverDist(p) > ModConfig.LeverRange.Value) { why = "sender is not at the lever"; }
-                return Gaps012.Decide(s, p, "EndGameServerRpc", why);
+                return RpcGuards.Decide(s, p, "EndGameServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -163,10 +163,10 @@ namespace SimpleLobby.Features
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
                 int n = boughtItems?.Length ?? 0;
-                string why = Gaps012.Basic(s, p, "buy-items", 10, 5f, false)
+                string why = RpcGuards.Basic(s, p, "buy-items", 10, 5f, false)
                     ?? (RpcFirewall.TerminalDist(p, __instance) > ModConfig.TerminalRange.Value ? "sender is not at the terminal"
                     : n > ModConfig.MaxItemsPerOrder.Value ? n + " items in one order (max " + ModConfig.MaxItemsPerOrder.Value + ")" : null);
-                if (!Gaps012.Decide(s, p, "BuyItemsServerRpc", why)) { return false; }
+                if (!RpcGuards.Decide(s, p, "BuyItemsServerRpc", why)) { return false; }
                 return ShipGuards.Allow(s, p, "BuyItemsServerRpc", n + " item(s)");
             }
             catch (Exception ex)
@@ -187,9 +187,9 @@ namespace SimpleLobby.Features
                 ulong s; PlayerControllerB p;
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
-                string why = Gaps012.Basic(s, p, "buy-unlockable", 5, 5f, false)
+                string why = RpcGuards.Basic(s, p, "buy-unlockable", 5, 5f, false)
                     ?? (RpcFirewall.TerminalDist(p, UnityEngine.Object.FindObjectOfType<Terminal>()) > ModConfig.TerminalRange.Value ? "sender is not at the terminal" : null);
-                if (!Gaps012.Decide(s, p, "BuyShipUnlockableServerRpc", why)) { return false; }
+                if (!RpcGuards.Decide(s, p, "BuyShipUnlockableServerRpc", why)) { return false; }
                 return ShipGuards.Allow(s, p, "BuyShipUnlockableServerRpc", "unlockable #" + unlockableID);
             }
             catch (Exception ex)
@@ -211,10 +211,10 @@ namespace SimpleLobby.Features
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
                 int n = __instance.levels?.Length ?? 0;
-                string why = Gaps012.Basic(s, p, "route", 5, 5f, false)
+                string why = RpcGuards.Basic(s, p, "route", 5, 5f, false)
                     ?? (RpcFirewall.TerminalDist(p, UnityEngine.Object.FindObjectOfType<Terminal>()) > ModConfig.TerminalRange.Value ? "sender is not at the terminal"
                     : levelID < 0 || levelID >= n ? "no level #" + levelID + " (has " + n + ")" : null);
-                if (!Gaps012.Decide(s, p, "ChangeLevelServerRpc", why)) { return false; }
+                if (!RpcGuards.Decide(s, p, "ChangeLevelServerRpc", why)) { return false; }
                 return ShipGuards.Allow(s, p, "ChangeLevelServerRpc", "route to " + __instance.levels[levelID].PlanetName);
             }
             catch (Exception ex)
@@ -235,10 +235,10 @@ namespace SimpleLobby.Features
                 ulong s; PlayerControllerB p;
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
-                string why = Gaps012.Basic(s, p, "place-furniture", 10, 5f, false);
+                string why = RpcGuards.Basic(s, p, "place-furniture", 10, 5f, false);
                 if (why == null && RpcFirewall.Spoofed(s, p, "PlaceShipObjectServerRpc", playerWhoMoved)) { return false; }
-                if (why == null && !Gaps012.InsideShipRoomBy(newPosition, ModConfig.FurnitureBoundsMargin.Value)) { why = "placed outside the ship room at " + newPosition; }
-                return Gaps012.Decide(s, p, "PlaceShipObjectServerRpc", why);
+                if (why == null && !RpcGuards.InsideShipRoomBy(newPosition, ModConfig.FurnitureBoundsMargin.Value)) { why = "placed outside the ship room at " + newPosition; }
+                return RpcGuards.Decide(s, p, "PlaceShipObjectServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -258,12 +258,12 @@ namespace SimpleLobby.Features
                 ulong s; PlayerControllerB p;
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
-                string why = Gaps012.Basic(s, p, "store-furniture", 10, 5f, false);
+                string why = RpcGuards.Basic(s, p, "store-furniture", 10, 5f, false);
                 if (why == null && RpcFirewall.Spoofed(s, p, "StoreObjectServerRpc", playerWhoStored)) { return false; }
-                // UnstorableName names the terminal too (Gaps012.IsTerminal).
-                string name = why == null ? Gaps012.UnstorableName(objectRef) : null;
+                // UnstorableName names the terminal too (RpcGuards.IsTerminal).
+                string name = why == null ? RpcGuards.UnstorableName(objectRef) : null;
                 if (name != null) { why = name + " can't be stored"; }
-                return Gaps012.Decide(s, p, "StoreObjectServerRpc", why);
+                return RpcGuards.Decide(s, p, "StoreObjectServerRpc", why);
             }
             catch (Exception ex)
             {

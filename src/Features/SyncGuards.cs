@@ -19,7 +19,7 @@ namespace SimpleLobby.Features
                 string extra = RpcFirewall.OverRate(sender, "sync-unlockables", 3, 30f)
                     ? "rate limit 3 / 30 s (vanilla sends it once, when joining)" : null;
                 // A null extra means within the rate; Decide still makes the final call.
-                return Gaps012.Decide(sender, p, "SyncShipUnlockablesServerRpc", extra);
+                return RpcGuards.Decide(sender, p, "SyncShipUnlockablesServerRpc", extra);
             }
             catch (System.Exception e) { Plugin.Logger.LogError($"[SyncUnlockablesGuard] {e}"); return true; }
         }
@@ -39,7 +39,7 @@ namespace SimpleLobby.Features
                 if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB p)) return true;
                 string extra = RpcFirewall.OverRate(sender, "sync-suits", 3, 30f)
                     ? "rate limit 3 / 30 s" : null;
-                return Gaps012.Decide(sender, p, "SyncSuitsServerRpc", extra);
+                return RpcGuards.Decide(sender, p, "SyncSuitsServerRpc", extra);
             }
             catch (System.Exception e) { Plugin.Logger.LogError($"[SyncSuitsGuard] {e}"); return true; }
         }

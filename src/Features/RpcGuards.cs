@@ -6,14 +6,15 @@ using UnityEngine;
 namespace SimpleLobby.Features
 {
     /*
-     * RPC-firewall gaps 0-12.
+     * RPC-firewall guards for the server RPCs below, and the checks that
+     * all the guards share.
      *
      * Every one of these RPCs runs with RequireOwnership = false, so every
      * parameter is supplied by the client that sent it. Each guard is a
      * prefix on the host that refuses a request the sender could not
      * honestly make.
      */
-    internal static class Gaps012
+    internal static class RpcGuards
     {
         /// <summary>
         /// Returns how many guards were installed; each Guard call adds its own count.
@@ -142,7 +143,7 @@ namespace SimpleLobby.Features
                     : p.isPlayerDead ? "sender is dead"
                     : RpcFirewall.TerminalDist(p, __instance) > ModConfig.TerminalRange.Value
                         ? "sender is not at the terminal" : null;
-                return Gaps012.Decide(s, p, "SetTerminalInUseServerRpc", why);
+                return RpcGuards.Decide(s, p, "SetTerminalInUseServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -163,7 +164,7 @@ namespace SimpleLobby.Features
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
                 string why = p == null ? "sender is not a registered player yet"
                     : RpcFirewall.OverRate(s, "term-values", 3, 60f) ? "rate limit 3 / 60 s (vanilla sends it once a session)" : null;
-                return Gaps012.Decide(s, p, "SyncTerminalValuesServerRpc", why);
+                return RpcGuards.Decide(s, p, "SyncTerminalValuesServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -189,7 +190,7 @@ namespace SimpleLobby.Features
                     : clipIndex < 0 || clipIndex >= n ? "no terminal sound #" + clipIndex + " (has " + n + ")"
                     : RpcFirewall.OverRate(s, "term-audio", 8, 5f) ? "rate limit 8 / 5 s"
                     : RpcFirewall.TerminalDist(p, __instance) > ModConfig.TerminalRange.Value ? "sender is not at the terminal" : null;
-                return Gaps012.Decide(s, p, "PlayTerminalAudioServerRpc", why);
+                return RpcGuards.Decide(s, p, "PlayTerminalAudioServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -213,7 +214,7 @@ namespace SimpleLobby.Features
                 // name what was asked for, for the log
                 string what; NetworkObject no;
                 // The name is for the log only; the request is refused either way.
-                what = Gaps012.TryGet(enemyNetworkObject, out no) ? no.name : "unknown object";
+                what = RpcGuards.TryGet(enemyNetworkObject, out no) ? no.name : "unknown object";
 
                 // More than 3 in 10 s from a registered player is reported as forged, and anything
                 // less is a plain refusal.
@@ -251,7 +252,7 @@ namespace SimpleLobby.Features
                 string why = RpcFirewall.OverRate(s, "despawn-held", 4, 10f) ? "rate limit 4 / 10 s"
                     : g != null && !(g is KeyItem) ? "tried to delete " + ItemFirewall.Name(g) + " (only a used key is removed this way)" : null;
                 // Without a registered sender, the owner of the instance is named in the refusal.
-                return Gaps012.Decide(s, p ?? __instance, "DespawnHeldObjectServerRpc", why);
+                return RpcGuards.Decide(s, p ?? __instance, "DespawnHeldObjectServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -278,7 +279,7 @@ namespace SimpleLobby.Features
                     : __instance.ItemSlots != null && itemSlot >= 0 && itemSlot < __instance.ItemSlots.Length ? __instance.ItemSlots[itemSlot] : null;
                 string why = RpcFirewall.OverRate(s, "destroy-slot", 6, 10f) ? "rate limit 6 / 10 s"
                     : g != null && !(g is GunAmmo) ? "tried to destroy " + ItemFirewall.Name(g) + " in slot " + itemSlot + " (only shotgun shells are used up this way)" : null;
-                return Gaps012.Decide(s, p ?? __instance, "DestroyItemInSlotServerRpc", why);
+                return RpcGuards.Decide(s, p ?? __instance, "DestroyItemInSlotServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -307,7 +308,7 @@ namespace SimpleLobby.Features
                 // HashSet.Add fails on a repeat, so a second confirmation from the same client in
                 // one sale is refused.
                 string why = _thisSale.Add(s) ? null : "already confirmed this sale";
-                return Gaps012.Decide(s, p, "CheckAllPlayersSoldItemsServerRpc", why);
+                return RpcGuards.Decide(s, p, "CheckAllPlayersSoldItemsServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -327,11 +328,11 @@ namespace SimpleLobby.Features
                 ulong s; PlayerControllerB p;
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
-                string why = Gaps012.Basic(s, p, "doors", 12, 5f, true);
+                string why = RpcGuards.Basic(s, p, "doors", 12, 5f, true);
                 // Only an accepted request is logged, so a refused one never shows as a ship
                 // event.
                 if (why == null) { LobbyLog.Ship(closed ? "doors closed" : "doors opened", s); }
-                return Gaps012.Decide(s, p, "SetDoorsClosedServerRpc", why);
+                return RpcGuards.Decide(s, p, "SetDoorsClosedServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -351,9 +352,9 @@ namespace SimpleLobby.Features
                 ulong s; PlayerControllerB p;
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
-                string why = Gaps012.Basic(s, p, "magnet", 6, 5f, true);
+                string why = RpcGuards.Basic(s, p, "magnet", 6, 5f, true);
                 if (why == null) { LobbyLog.Ship(on ? "magnet on" : "magnet off", s); }
-                return Gaps012.Decide(s, p, "SetMagnetOnServerRpc", why);
+                return RpcGuards.Decide(s, p, "SetMagnetOnServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -373,9 +374,9 @@ namespace SimpleLobby.Features
                 ulong s; PlayerControllerB p;
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
-                string why = Gaps012.Basic(s, p, "lights", 15, 5f, true);
+                string why = RpcGuards.Basic(s, p, "lights", 15, 5f, true);
                 if (why == null) { LobbyLog.Ship(setLightsOn ? "lights on" : "lights off", s); }
-                return Gaps012.Decide(s, p, "SetShipLightsServerRpc", why);
+                return RpcGuards.Decide(s, p, "SetShipLightsServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -395,9 +396,9 @@ namespace SimpleLobby.Features
                 ulong s; PlayerControllerB p;
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
-                string why = Gaps012.Basic(s, p, "teleporter", 4, 5f, true);
+                string why = RpcGuards.Basic(s, p, "teleporter", 4, 5f, true);
                 if (why == null) { LobbyLog.Ship("teleporter", s); }
-                return Gaps012.Decide(s, p, "PressTeleportButtonServerRpc", why);
+                return RpcGuards.Decide(s, p, "PressTeleportButtonServerRpc", why);
             }
             catch (Exception ex)
             {
@@ -418,8 +419,8 @@ namespace SimpleLobby.Features
                 if (!RpcFirewall.Remote(out s, out p)) { return true; }
 
                 // The alarm allows 4 per 3 s, a shorter window than the other ship controls' 5 s.
-                string why = Gaps012.Basic(s, p, "alarm", 4, 3f, true);
-                return Gaps012.Decide(s, p, "AlarmHornServerRpc", why);
+                string why = RpcGuards.Basic(s, p, "alarm", 4, 3f, true);
+                return RpcGuards.Decide(s, p, "AlarmHornServerRpc", why);
             }
             catch (Exception ex)
             {
