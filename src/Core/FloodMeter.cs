@@ -8,7 +8,7 @@ namespace SimpleLobby.Core
     // directly testable.
     internal sealed class FloodMeter
     {
-        private sealed class S
+        private sealed class SenderState
         {
             internal int Count;            // packets in the current 1-second window
             internal int HotSeconds;       // consecutive seconds > DropPerSec
@@ -20,7 +20,7 @@ namespace SimpleLobby.Core
             internal double LastWarn = double.NegativeInfinity;
         }
 
-        private readonly Dictionary<ulong, S> _s = new Dictionary<ulong, S>();
+        private readonly Dictionary<ulong, SenderState> _states = new Dictionary<ulong, SenderState>();
 
         internal const int WarnPerSec = 150;      // log only
         internal const int DropPerSec = 400;      // ignore further packets this second
@@ -28,18 +28,18 @@ namespace SimpleLobby.Core
         internal const int KickSustainSeconds = 3; // OR this many seconds above DropPerSec
         internal const double WarnEverySec = 30;
 
-        internal void Reset() => _s.Clear();
+        internal void Reset() => _states.Clear();
         /// <summary>
         /// Forgetting a sender also clears its Kicked flag and hot streak, so a returning sender
         /// starts fresh.
         /// </summary>
-        internal void Forget(ulong sender) => _s.Remove(sender);
+        internal void Forget(ulong sender) => _states.Remove(sender);
 
         internal Verdict Note(ulong sender, double now)
         {
             // A new sender starts with Second = -1, so its first packet opens a window without
             // judging a previous one.
-            if (!_s.TryGetValue(sender, out S st)) _s[sender] = st = new S();
+            if (!_states.TryGetValue(sender, out SenderState st)) _states[sender] = st = new SenderState();
 
             // Count in whole seconds. A new window also judges how the
             // previous one ended: the sustain streak is CONSECUTIVE seconds
@@ -87,11 +87,11 @@ namespace SimpleLobby.Core
             return Verdict.Ok;
         }
 
-        internal int CountThisSecond(ulong sender) => _s.TryGetValue(sender, out S s) ? s.Count : 0;
-        internal int Peak(ulong sender) => _s.TryGetValue(sender, out S s) ? s.Peak : 0;
-        internal long Dropped(ulong sender) => _s.TryGetValue(sender, out S s) ? s.Dropped : 0;
-        internal long Total(ulong sender) => _s.TryGetValue(sender, out S s) ? s.Total : 0;
-        internal IEnumerable<ulong> Senders => _s.Keys;
+        internal int CountThisSecond(ulong sender) => _states.TryGetValue(sender, out SenderState s) ? s.Count : 0;
+        internal int Peak(ulong sender) => _states.TryGetValue(sender, out SenderState s) ? s.Peak : 0;
+        internal long Dropped(ulong sender) => _states.TryGetValue(sender, out SenderState s) ? s.Dropped : 0;
+        internal long Total(ulong sender) => _states.TryGetValue(sender, out SenderState s) ? s.Total : 0;
+        internal IEnumerable<ulong> Senders => _states.Keys;
 
         internal enum Verdict { Ok, Warn, Drop, Kick }
     }

@@ -161,8 +161,8 @@ namespace SimpleLobby.Core
         {
             // Functionally the same as Of, but for callers that hold a client id and a possibly
             // null player.
-            var suspect = For(clientId);
-            return suspect != 0UL ? suspect : Reported(clientId, p);
+            var truth = For(clientId);
+            return truth != 0UL ? truth : Reported(clientId, p);
         }
 
         private static ulong Fail(string why)

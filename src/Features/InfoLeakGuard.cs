@@ -19,7 +19,7 @@ namespace SimpleLobby.Features
         /// A missing config entry counts as off.
         /// </summary>
         internal static bool On => ModConfig.BlockInfoLeakChat != null && ModConfig.BlockInfoLeakChat.Value;
-        internal static readonly InfoLeakCore Core_ = new InfoLeakCore();
+        internal static readonly InfoLeakCore Core = new InfoLeakCore();
         /// <summary>
         /// Per client id, the list of distinct outside-enemy censuses seen while that player stood
         /// in the ship, oldest first.
@@ -36,7 +36,7 @@ namespace SimpleLobby.Features
         {
             // Stops any previous watcher first, so at most one Watch coroutine runs per session,
             // and only on the host.
-            Core_.Reset(); _snaps.Clear(); _landedAt = -1f; _wasLanded = false; _namesLoaded = false;
+            Core.Reset(); _snaps.Clear(); _landedAt = -1f; _wasLanded = false; _namesLoaded = false;
             try
             {
                 NetworkManager nm = NetworkManager.Singleton;
@@ -59,7 +59,7 @@ namespace SimpleLobby.Features
                 int ni = 0, ne = 0;
                 if (rm.dungeonFlowTypes != null)
                     foreach (IndoorMapType t in rm.dungeonFlowTypes)
-                    { if (t?.dungeonFlow != null) { Core_.AddInterior(t.dungeonFlow.name); ni++; } }
+                    { if (t?.dungeonFlow != null) { Core.AddInterior(t.dungeonFlow.name); ni++; } }
                 if (sor.levels != null)
                     foreach (SelectableLevel l in sor.levels)
                     {
@@ -67,10 +67,10 @@ namespace SimpleLobby.Features
                         // Inside and outside lists are kept apart; daytime enemies count as
                         // outside.
                         foreach (SpawnableEnemyWithRarity e in l.Enemies ?? new List<SpawnableEnemyWithRarity>())
-                            if (e?.enemyType != null) { Core_.AddInside(e.enemyType.enemyName); ne++; }
+                            if (e?.enemyType != null) { Core.AddInside(e.enemyType.enemyName); ne++; }
                         foreach (SpawnableEnemyWithRarity e in (l.OutsideEnemies ?? new List<SpawnableEnemyWithRarity>())
                             .Concat(l.DaytimeEnemies ?? new List<SpawnableEnemyWithRarity>()))
-                            if (e?.enemyType != null) { Core_.AddOutside(e.enemyType.enemyName); ne++; }
+                            if (e?.enemyType != null) { Core.AddOutside(e.enemyType.enemyName); ne++; }
                     }
                 _namesLoaded = true;
                 Plugin.Logger.LogInfo($"[InfoLeakGuard] knows {ni} interior flow(s) and {ne} enemy entries.");
@@ -137,8 +137,8 @@ namespace SimpleLobby.Features
             // Names are loaded lazily here because the lobby may not have existed at session
             // reset.
             LoadNames();
-            StartOfRound sorC = StartOfRound.Instance;
-            bool landed = sorC != null && sorC.shipHasLanded && !sorC.inShipPhase;
+            StartOfRound sor = StartOfRound.Instance;
+            bool landed = sor != null && sor.shipHasLanded && !sor.inShipPhase;
             // When not landed, ScanSnapshots is null rather than empty, so the core can tell "not
             // landed" from "landed, nothing seen".
             var ctx = new InfoLeakCore.Context
@@ -146,11 +146,11 @@ namespace SimpleLobby.Features
                 Now      = Time.realtimeSinceStartup,
                 LandedAt = landed ? (_wasLanded ? _landedAt : Time.realtimeSinceStartup) : -1f,
                 SenderName = p?.playerUsername ?? "",
-                OtherPlayerNames = sorC?.allPlayerScripts == null ? new string[0]
-                    : sorC.allPlayerScripts.Where(x => x != null && x != p && x.isPlayerControlled).Select(x => x.playerUsername).ToArray(),
+                OtherPlayerNames = sor?.allPlayerScripts == null ? new string[0]
+                    : sor.allPlayerScripts.Where(x => x != null && x != p && x.isPlayerControlled).Select(x => x.playerUsername).ToArray(),
                 ScanSnapshots = landed ? (_snaps.TryGetValue(sender, out var l) ? l : new List<Dictionary<string, int>>()) : null,
             };
-            return Core_.Check(sender, text, ctx);
+            return Core.Check(sender, text, ctx);
         }
     }
 }

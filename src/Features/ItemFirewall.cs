@@ -208,13 +208,13 @@ namespace SimpleLobby.Features
                 local.ThrowObjectClientRpc(false, false, at, no, -1);
                 return;
             }
-            NetworkObject fatherNo = cur.GetComponentInParent<NetworkObject>();
+            NetworkObject parentNo = cur.GetComponentInParent<NetworkObject>();
             // Only resent as a place-down when the parent is exactly where PlaceParent would put
             // it.
-            if (fatherNo != null && PlaceParent(fatherNo.transform) == cur)
+            if (parentNo != null && PlaceParent(parentNo.transform) == cur)
             {
                 // Placed on a surface: resent as a vanilla place-down.
-                local.PlaceObjectClientRpc(fatherNo, o.transform.localPosition, false, no);
+                local.PlaceObjectClientRpc(parentNo, o.transform.localPosition, false, no);
                 return;
             }
             // Anything else is re-thrown in world place, under the ship if inside its bounds, else

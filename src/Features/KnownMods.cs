@@ -6,7 +6,7 @@ namespace SimpleLobby.Features
 {
     // Custom message and sync names that belong to other mods, indexed by the
     // XXHash they travel under on the wire, so an unknown hash can be put to a
-    // name. Hash likes are "Mod_event".
+    // name. Names are "Mod_event".
     internal static class KnownMods
     {
         /// <summary>
@@ -16,9 +16,9 @@ namespace SimpleLobby.Features
         private static Dictionary<ulong, Entry> _byHash;
 
         /// <summary>
-        /// Several likes may share one Entry, so different hashes resolve to the same mod label.
+        /// Several names may share one Entry, so different hashes resolve to the same mod label.
         /// </summary>
-        private static readonly (string Like, Entry Entry)[] Table = new[]
+        private static readonly (string Name, Entry Entry)[] Table = new[]
         {
             ("LCBridgeOverlay_hello", new Entry("LCBridgeOverlay", "interior loot overlay", infoMod: true)),
             ("LCBridgeOverlay_scan", new Entry("LCBridgeOverlay", "interior loot overlay", infoMod: true)),
@@ -50,14 +50,14 @@ namespace SimpleLobby.Features
                 return _byHash;
             }
             _byHash = new Dictionary<ulong, Entry>();
-            foreach ((string like, Entry entry) in Table)
+            foreach ((string name, Entry entry) in Table)
             {
                 // Index both the 32-bit and the 64-bit hash so a miss on one cannot
                 // hide a match on the other.
-                _byHash[XXHash.Hash32(like)] = entry;
+                _byHash[XXHash.Hash32(name)] = entry;
                 // A 32-bit hash widens into the same ulong key space, so if it equals another
-                // like's 64-bit hash the later write wins.
-                _byHash[XXHash.Hash64(like)] = entry;
+                // name's 64-bit hash the later write wins.
+                _byHash[XXHash.Hash64(name)] = entry;
             }
             return _byHash;
         }

@@ -71,18 +71,18 @@ namespace SimpleLobby.Features
                     // The local player is skipped so the host never queues a kick against their
                     // own slot.
                     if (p == null || !p.isPlayerControlled || p == mainPlayer) continue;
-                    ulong cid = TrueSteamId.Best(p.actualClientId, p);
+                    ulong sid = TrueSteamId.Best(p.actualClientId, p);
                     // HardBan is the permanent arm: checked on both the transport id and the
                     // reported id, whatever name the slot is wearing this time.
-                    ulong permHash = HardBan.Match(TrueSteamId.For(p.actualClientId),
+                    ulong permanent = HardBan.Match(TrueSteamId.For(p.actualClientId),
                                                    TrueSteamId.Reported(p.actualClientId, p));
                     // A permanent match skips the id-list check below, so a player on both lists
                     // gets one kick and a "permaban" log entry, not two.
-                    if (permHash != 0)
+                    if (permanent != 0)
                     {
                         if (_kicking.Add(p.actualClientId))
                         {
-                            Plugin.Logger.LogWarning($"[Ban] {p.playerUsername} ({permHash}) is PERMANENTLY banned ({HardBan.NameOf(permHash)}): kicking.");
+                            Plugin.Logger.LogWarning($"[Ban] {p.playerUsername} ({permanent}) is PERMANENTLY banned ({HardBan.NameOf(permanent)}): kicking.");
                             LobbyLog.Write("permaban", p.actualClientId, null, LobbyLog.F("why", "in lobby: kicked"));
                             CoroutineRunner.Instance.StartCoroutine(KickWhenReady(p.actualClientId, p.playerUsername));
                         }
@@ -90,10 +90,10 @@ namespace SimpleLobby.Features
                     }
                     // A zero id means no Steam id was resolved; such a player cannot match the
                     // id-list bans and is left alone here.
-                    if (cid == 0 || !PersistedIdList.Bans.Contains(cid)) continue;
+                    if (sid == 0 || !PersistedIdList.Bans.Contains(sid)) continue;
                     if (_kicking.Add(p.actualClientId))
                     {
-                        Plugin.Logger.LogInfo($"[Ban] {p.playerUsername} ({cid}) is banned: kicking.");
+                        Plugin.Logger.LogInfo($"[Ban] {p.playerUsername} ({sid}) is banned: kicking.");
                         CoroutineRunner.Instance.StartCoroutine(KickWhenReady(p.actualClientId, p.playerUsername));
                     }
                 }
@@ -174,15 +174,15 @@ namespace SimpleLobby.Features
                 string name = p != null && !string.IsNullOrEmpty(p.playerUsername) ? p.playerUsername : ResolveName(clientId);
                 // The whitelist is the per-player grant: a listed id is NOT auto-banned, a forged
                 // RPC included. Checked on both the transport id and the reported id.
-                ulong cid = TrueSteamId.For(clientId);            // transport id
-                ulong claimed = TrueSteamId.Reported(clientId, p); // transport id, or the claimed rejoin id
+                ulong real = TrueSteamId.For(clientId);           // transport id
+                ulong claimed = TrueSteamId.Reported(clientId, p); // the claimed (rejoin) id
                 // The transport id wins when present; the claimed id is the key only when the
                 // transport gives none, which keeps the ban tied to the connection rather than to
                 // what the client says.
-                ulong key = cid != 0 ? cid : claimed;              // true-id ban keys off the transport id
+                ulong key = real != 0 ? real : claimed;            // true-id ban keys off the transport id
                 // A whitelist hit on either id stops the ban and the kick alike; the forged call
                 // is refused elsewhere, this only logs and tells the host.
-                if ((cid != 0 && PersistedIdList.Whitelist.Contains(cid))
+                if ((real != 0 && PersistedIdList.Whitelist.Contains(real))
                     || (claimed != 0 && PersistedIdList.Whitelist.Contains(claimed)))
                 {
                     Plugin.Logger.LogWarning($"[RpcFirewall] NOT banning {name} ({key}): whitelisted. Refused only. Reason: {reason}");

@@ -16,10 +16,10 @@ namespace SimpleLobby.Features
             {
                 // Host-local calls pass untouched; only a remote sender is limited.
                 if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB p)) return true;
-                string extra = RpcFirewall.OverRate(sender, "sync-unlockables", 3, 30f)
+                string why = RpcFirewall.OverRate(sender, "sync-unlockables", 3, 30f)
                     ? "rate limit 3 / 30 s (vanilla sends it once, when joining)" : null;
-                // A null extra means within the rate; Decide still makes the final call.
-                return RpcGuards.Decide(sender, p, "SyncShipUnlockablesServerRpc", extra);
+                // A null why means within the rate; Decide still makes the final call.
+                return RpcGuards.Decide(sender, p, "SyncShipUnlockablesServerRpc", why);
             }
             catch (System.Exception e) { Plugin.Logger.LogError($"[SyncUnlockablesGuard] {e}"); return true; }
         }
@@ -37,9 +37,9 @@ namespace SimpleLobby.Features
             try
             {
                 if (!RpcFirewall.Remote(out ulong sender, out PlayerControllerB p)) return true;
-                string extra = RpcFirewall.OverRate(sender, "sync-suits", 3, 30f)
+                string why = RpcFirewall.OverRate(sender, "sync-suits", 3, 30f)
                     ? "rate limit 3 / 30 s" : null;
-                return RpcGuards.Decide(sender, p, "SyncSuitsServerRpc", extra);
+                return RpcGuards.Decide(sender, p, "SyncSuitsServerRpc", why);
             }
             catch (System.Exception e) { Plugin.Logger.LogError($"[SyncSuitsGuard] {e}"); return true; }
         }

@@ -6,8 +6,8 @@ using HarmonyLib;
 namespace SimpleLobby.Patches
 {
     /// <summary>
-    /// Whitelist perk: a member of the reservation may grab equipment before the
-    /// game starts.
+    /// Whitelist perk: a whitelisted player may grab equipment before the game
+    /// starts.
     ///
     /// The grab request (BeginGrabObject) and the hover tooltip
     /// (SetHoverTipAndCurrentInteractTrigger) both read
