@@ -134,7 +134,7 @@ namespace SimpleLobby
                 // with a notice.
                 if (TournamentGate.Active && canonical != "help")
                 {
-                    ChatUtil.Send("Tournament mode: mod commands are off until the run ends.");
+                    ChatUtil.Send(TournamentGate.Refusal);
                     return true;
                 }
                 switch (canonical)

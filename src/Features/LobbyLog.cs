@@ -82,10 +82,10 @@ namespace SimpleLobby.Features
                     .OrderBy(s => s));
 
                 Write("session_start", null, null,
-                    F("v", 1), F("lobby", lobby), F("host_steam", HostSteam()),
+                    F("v", Schema), F("lobby", lobby), F("host_steam", HostSteam()),
                     F("game", GameNetworkManager.Instance != null ? GameNetworkManager.Instance.gameVersionNum : 0),
                     F("save", GameNetworkManager.Instance != null ? GameNetworkManager.Instance.saveFileNum : -1),
-                    F("simplelobby", "0.1.7"), F("mods", mods));
+                    F("simplelobby", PluginInfo.Version), F("mods", mods));
 
                 // The flush timer fires every 2 seconds on a thread-pool thread, which is why
                 // FlushNow reads core and path under Gate.

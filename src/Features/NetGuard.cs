@@ -193,7 +193,7 @@ namespace SimpleLobby.Features
             {
                 Plugin.Logger.LogWarning(string.Format(
                     "[NetGuard] {0} is sending over {1} RPCs a second.",
-                    RpcFirewall.Who(s), 150));
+                    RpcFirewall.Who(s), FloodMeter.WarnPerSec));
                 LobbyLog.Write("rate", s, null,
                     LobbyLog.F("count", Meter.CountThisSecond(s)), LobbyLog.F("per", "1s"), LobbyLog.F("level", "warn"));
                 // Warn still lets the message through; only the log line is added.
@@ -212,7 +212,7 @@ namespace SimpleLobby.Features
             var name = LobbyGuard.ResolveName(s);
             var why = string.Format(
                 "RPC flood: {0}+ in one second (kick at {1}/s, or {2}/s for {3} s)",
-                Meter.CountThisSecond(s), 1200, 400, 3);
+                Meter.CountThisSecond(s), FloodMeter.KickPerSec, FloodMeter.DropPerSec, FloodMeter.KickSustainSeconds);
             LobbyLog.Write("flood", s, null,
                 LobbyLog.F("why", why), LobbyLog.F("dropped", Meter.Dropped(s)));
             // The whitelist only skips the kick; Count has already returned false, so the messages

@@ -91,8 +91,6 @@ internal static class PlaceGuard
 // sender's hands and the sender near the desk.
 internal static class DeskAddGuard
 {
-    private const string SellWarning = "Your sell mod's teleporting won't work here: carry items to the desk, or ask the host to /sell.";
-
     internal static bool Prefix(DepositItemsDesk __instance, NetworkObjectReference grabbableObjectNetObject)
     {
         try
@@ -123,7 +121,7 @@ internal static class DeskAddGuard
             if (!ItemFirewall.Possesses(sender, item))
             {
                 // WarnOnce is keyed on "desk", so repeated attempts share one warning.
-                Strikes.WarnOnce(from, sender, "desk", SellWarning);
+                Strikes.WarnOnce(from, sender, "desk", ItemFirewall.DeskWarning);
                 ItemFirewall.NotHeld(from, sender, "AddObjectToDeskServerRpc", item);
                 LobbyGuard.OnDeskBeamBlocked(item, itemDist, from);
                 return false;
@@ -134,7 +132,7 @@ internal static class DeskAddGuard
             {
                 RpcFirewall.Refuse(from, sender, "AddObjectToDeskServerRpc",
                     string.Format("sender is {0:F0} m from the desk (max {1:F0} m)", dist, ModConfig.DeskGuardRange.Value));
-                Strikes.WarnOnce(from, sender, "desk", SellWarning);
+                Strikes.WarnOnce(from, sender, "desk", ItemFirewall.DeskWarning);
                 LobbyGuard.OnDeskBeamBlocked(item, itemDist, from);
                 return false;
             }
