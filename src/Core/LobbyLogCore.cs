@@ -226,7 +226,7 @@ namespace SimpleLobby.Core
         internal static void Str(StringBuilder sb, string s, int max)
         {
             // Markup is stripped before truncation so the max counts visible characters only.
-            s = Core.RichText.Strip(s ?? "");
+            s = RichText.Strip(s ?? "");
             if (s.Length > max)
             {
                 s = s.Substring(0, max) + "…";

@@ -13,7 +13,7 @@ namespace SimpleLobby.Features
     // Host-side checks on the item RPCs clients send: grab, throw, place, the desk and the belt bag.
     internal static class ItemFirewall
     {
-        private static readonly System.Collections.Generic.HashSet<GrabbableObject> _pending = new System.Collections.Generic.HashSet<GrabbableObject>();
+        private static readonly HashSet<GrabbableObject> _pending = new HashSet<GrabbableObject>();
         internal const string DeskWarning = "Your sell mod's teleporting won't work here: carry items to the desk, or ask the host to /sell.";
         internal const string ItemWarning = "Your item mod's moves are blocked in this lobby: only items in your hands can be dropped or placed.";
 
@@ -77,11 +77,11 @@ namespace SimpleLobby.Features
             return false;
         }
 
-        internal static float Dist(PlayerControllerB p, UnityEngine.Vector3 pos) =>
-            p == null ? float.MaxValue : UnityEngine.Vector3.Distance(p.transform.position, pos);
+        internal static float Dist(PlayerControllerB p, Vector3 pos) =>
+            p == null ? float.MaxValue : Vector3.Distance(p.transform.position, pos);
 
-        internal static float Flat(UnityEngine.Vector3 a, UnityEngine.Vector3 b) =>
-            UnityEngine.Vector2.Distance(new UnityEngine.Vector2(a.x, a.z), new UnityEngine.Vector2(b.x, b.z));
+        internal static float Flat(Vector3 a, Vector3 b) =>
+            Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z));
 
         /// <summary>
         /// Ragdolls get three times the distance, e.g. reach 5 m becomes 15 m.
@@ -133,7 +133,7 @@ namespace SimpleLobby.Features
                 // Position is converted into the parent's local space because ThrowObjectClientRpc
                 // takes a local floor position.
                 Transform parent = elevator ? sor.elevatorTransform : sor.propsContainer;
-                UnityEngine.Vector3 at = parent.InverseTransformPoint(
+                Vector3 at = parent.InverseTransformPoint(
                     ItemPlacer.SnapToFloor(p.transform.position));
                 // Switches the RPC stage so the client RPC can be sent from inside the server RPC
                 // prefix.
@@ -204,7 +204,7 @@ namespace SimpleLobby.Features
             if (cur == null || cur == sor.propsContainer)
             {
                 // A root object is placed where it actually is, not at its stored floor position.
-                UnityEngine.Vector3 at = cur == null ? sor.propsContainer.InverseTransformPoint(o.transform.position) : o.targetFloorPosition;
+                Vector3 at = cur == null ? sor.propsContainer.InverseTransformPoint(o.transform.position) : o.targetFloorPosition;
                 local.ThrowObjectClientRpc(false, false, at, no, -1);
                 return;
             }
@@ -220,7 +220,7 @@ namespace SimpleLobby.Features
             // Anything else is re-thrown in world place, under the ship if inside its bounds, else
             // under props.
             bool inShip = sor.shipBounds != null && sor.shipBounds.bounds.Contains(o.transform.position);
-            Transform dest = inShip ? (Transform)sor.elevatorTransform : sor.propsContainer;
+            Transform dest = inShip ? sor.elevatorTransform : sor.propsContainer;
             local.ThrowObjectClientRpc(inShip, inShip && sor.shipInnerRoomBounds.bounds.Contains(o.transform.position),
                 dest.InverseTransformPoint(o.transform.position), no, -1);
         }

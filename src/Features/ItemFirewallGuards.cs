@@ -22,7 +22,7 @@ namespace SimpleLobby.Features
                 if (GameNetworkManager.Instance != null && !GameNetworkManager.Instance.gameHasStarted &&
                     o.itemProperties != null && !o.itemProperties.canBeGrabbedBeforeGameStart &&
                     StartOfRound.Instance != null && StartOfRound.Instance.testRoom == null &&
-                    !SimpleLobby.Core.TournamentGate.Active)
+                    !TournamentGate.Active)
                 {
                     // Whitelisted clients may pick up early equipment only.
                     if (!WhitelistPerks.IsEarlyEquipment(o.itemProperties) ||
@@ -77,7 +77,7 @@ namespace SimpleLobby.Features
                 // Without the parent transform the landing point can't be resolved, so vanilla
                 // decides.
                 if (parent == null) return true;
-                UnityEngine.Vector3 landing = parent.TransformPoint(targetFloorPosition);
+                Vector3 landing = parent.TransformPoint(targetFloorPosition);
                 // Only horizontal distance counts, so dropping from a ledge isn't refused for
                 // height.
                 float flat = ItemFirewall.Flat(__instance.transform.position, landing);

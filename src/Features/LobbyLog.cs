@@ -25,7 +25,7 @@ namespace SimpleLobby.Features
 
         private const int Schema = 1;
         private static readonly object Gate = new object();
-        private static SimpleLobby.Core.LobbyLogCore _core;   // guarded by Gate
+        private static LobbyLogCore _core;                    // guarded by Gate
         private static string _path;                          // the open file, for /lobby log file
         private static Timer _timer;
         private static DateTime _startedAt;
@@ -68,7 +68,7 @@ namespace SimpleLobby.Features
                 lock (Gate)
                 {
                     _path = Path.Combine(Dir, file);
-                    _core = new SimpleLobby.Core.LobbyLogCore();
+                    _core = new LobbyLogCore();
                     _recent.Clear(); _joined.Clear(); _handshakes.Clear(); _blocksByName.Clear();
                     _joins = _refusedJoins = _bans = _kicks = _blocks = 0;
                 }
@@ -99,7 +99,7 @@ namespace SimpleLobby.Features
         {
             try
             {
-                SimpleLobby.Core.LobbyLogCore c;
+                LobbyLogCore c;
                 // A null core means no session is open, so a second SessionEnd call is a no-op.
                 lock (Gate) { c = _core; }
                 if (c == null) return;
@@ -132,7 +132,7 @@ namespace SimpleLobby.Features
         {
             try
             {
-                SimpleLobby.Core.LobbyLogCore c; string p;
+                LobbyLogCore c; string p;
                 // Core and path are copied under the lock so the flush works on one consistent
                 // pair even if a new session starts meanwhile.
                 lock (Gate) { c = _core; p = _path; }
@@ -149,7 +149,7 @@ namespace SimpleLobby.Features
                 // is decided by LobbyLogCore.ToDelete.
                 var all = new DirectoryInfo(Dir).GetFiles("*.jsonl")
                     .Select(f => (f.FullName, length: f.Length, modified: f.LastWriteTimeUtc));
-                foreach (var doomed in SimpleLobby.Core.LobbyLogCore.ToDelete(all, _path))
+                foreach (var doomed in LobbyLogCore.ToDelete(all, _path))
                     File.Delete(doomed);
             }
             catch (Exception ex) { Plugin.Logger.LogWarning("[LobbyLog] cleanup failed: " + ex.Message); }
@@ -167,7 +167,7 @@ namespace SimpleLobby.Features
         {
             try
             {
-                SimpleLobby.Core.LobbyLogCore c;
+                LobbyLogCore c;
                 lock (Gate) { c = _core; }
                 if (c == null) return;
 

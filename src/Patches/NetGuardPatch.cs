@@ -14,7 +14,7 @@ namespace SimpleLobby.Patches
     internal static class NamedMessageGuardPatch
     {
         [HarmonyPrefix]
-        static bool Prefix(ulong sender, ulong hash, Unity.Netcode.FastBufferReader reader)
+        static bool Prefix(ulong sender, ulong hash, FastBufferReader reader)
         {
             try
             {
@@ -27,7 +27,7 @@ namespace SimpleLobby.Patches
 
                 // A suite message is logged as a handshake and passed on without being reported as
                 // modded traffic.
-                if (SimpleLobby.Features.LobbyGuard.IsSuiteMessage(hash))
+                if (LobbyGuard.IsSuiteMessage(hash))
                 {
                     LobbyLog.Handshake(sender, "suite", true);
                     return true;
@@ -41,7 +41,7 @@ namespace SimpleLobby.Patches
 
                 // When ScrapGuard takes a known info mod, that message is not reported as modded
                 // traffic.
-                if (known != null && SimpleLobby.Features.ScrapGuard.OnKnownInfoMod(sender, hash, known))
+                if (known != null && ScrapGuard.OnKnownInfoMod(sender, hash, known))
                 {
                     return true;
                 }
@@ -65,7 +65,7 @@ namespace SimpleLobby.Patches
     internal static class UnnamedMessageGuardPatch
     {
         [HarmonyPrefix]
-        static bool Prefix(ulong clientId, Unity.Netcode.FastBufferReader reader)
+        static bool Prefix(ulong clientId, FastBufferReader reader)
         {
             try
             {
