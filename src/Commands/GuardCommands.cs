@@ -72,7 +72,7 @@ namespace SimpleLobby.Commands
             catch (Exception ex) { Plugin.Logger.LogError($"[GuardCommands.Players] {ex}"); }
         }
 
-        // /playersids: name (steam id), plus anyone who recently left.
+        // /players ids: name (steam id), plus anyone who recently left.
         internal static void PlayersIds()
         {
             try
